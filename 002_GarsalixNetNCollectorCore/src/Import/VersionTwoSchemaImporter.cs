@@ -1,0 +1,267 @@
+using System;
+using System.IO;
+using System.Linq;
+using NCollectorStudio.ProjectSchema.v01;
+using Garsalix.Utils;
+using Garsalix.Utils.Interfaces;
+using ProjectSchema = NCollectorStudio.ProjectSchema;
+
+namespace Garsalix.Net.NCollector.Core.Import
+{
+    /// <summary>
+    /// Converts a legacy project into the version 0.1 project schema.
+    /// </summary>
+    public class VersionTwoSchemaImporter
+    {
+        private static ILog Log = Utils.Log.For(typeof(VersionTwoSchemaImporter));
+        /// <summary>
+        /// Returns null on any failure. Errors are logged, not thrown.
+        /// </summary>
+        public static ProjectSchema.v01.ProjectSchema Convert(string wrpFullPath, bool backupAndSave)
+        {
+            ProjectSchema.v01.ProjectSchema result = null; // default failure indication
+            try
+            {
+                VersionTwoSchemaImporter vts = new VersionTwoSchemaImporter();
+                string newFileName = wrpFullPath + "_20backup";
+                string xml = System.IO.File.ReadAllText(wrpFullPath);
+                result = vts.Parse(xml);
+                // The original file is moved aside before saving, and only when no backup exists
+                // yet, so an earlier backup is never overwritten.
+                if (result != null && backupAndSave && !System.IO.File.Exists(newFileName))
+                {
+
+                    System.IO.File.Move(wrpFullPath, newFileName);
+                    result.Save(wrpFullPath);
+                }
+            }
+            catch (Exception exc)
+            {
+                Log.ErrorMessage(string.Format("An error occurred trying to convert legacy project from location \"{0}\"", wrpFullPath), exc);
+            }
+            return result;
+        }
+
+        public ProjectSchema.v01.ProjectSchema Parse(string source)
+        {
+            ProjectSchema.v01.ProjectSchema schema = new ProjectSchema.v01.ProjectSchema();
+
+            WebripperProject wripperProjectLegacy = WebripperProject.Load(source);
+            if (wripperProjectLegacy == null)
+            {
+                // A null return means the legacy text could not be loaded.
+                return null;
+            }
+
+            schema.Name = wripperProjectLegacy.ProjectName;
+            // A zero limit in the legacy project means unlimited, which maps to null.
+            schema.LevelLimit = wripperProjectLegacy.Levels == 0 ? (int?)null : wripperProjectLegacy.Levels;
+            schema.PageLimit = wripperProjectLegacy.MaxPages == 0 ? (int?)null : wripperProjectLegacy.MaxPages;
+            schema.UserAgent = wripperProjectLegacy.UserAgent ?? "NCollector Studio 1.0";
+
+            schema.DownloaderOptions.UseRobotsTxt = wripperProjectLegacy.UseRobotsTxt;
+            schema.DownloaderOptions.UseInlineBrowserDownloader = wripperProjectLegacy.UseInlineBrowserDownloader;
+            schema.DownloaderOptions.IgnoreLevelLimitForMatchingExtensions = wripperProjectLegacy.TreatEmbeddedLinksAsUnrestricted;
+
+            schema.ParserOptions.Html.IgnoreScriptLinks = wripperProjectLegacy.RemoveJavascript;
+            // Overwritten later by ParseJavascript, so the later assignment decides the final
+            // value.
+            schema.ParserOptions.Javascript.Parse = !wripperProjectLegacy.RemoveJavascript;
+
+            schema.TranslatorOptions.Javascript.Translate = !wripperProjectLegacy.RemoveJavascript;
+            schema.TranslatorOptions.Html.RemoveJavascript = wripperProjectLegacy.RemoveJavascript;
+
+            schema.ParserOptions.Html.IgnoreFrameLinks = wripperProjectLegacy.RemoveFrames;
+            schema.TranslatorOptions.Html.RemoveFrames = wripperProjectLegacy.RemoveFrames;
+
+
+
+            foreach (string link in wripperProjectLegacy.StartAddresses)
+            {
+                // Cookie authentication takes precedence over the site credential.
+                if (wripperProjectLegacy.UseCookieAuthentication)
+                {
+                    schema.AddUrl(link, new CookieAuthentication(wripperProjectLegacy.CookieString));
+                }
+                else if (wripperProjectLegacy.SiteCredential != null)
+                {
+                    schema.AddUrl(link, new HttpAuthentication(wripperProjectLegacy.SiteCredential.UserName, wripperProjectLegacy.SiteCredential.Password));
+                }
+                else
+                {
+                    schema.AddUrl(link);
+                }
+
+                // An address that cannot be parsed is still added, but gets no domain restriction.
+                try
+                {
+                    Uri firstUri = new Uri(link);
+                    string host = firstUri.Host;
+                    string localFilePath;
+                    // A last segment with a dot is treated as a file name and dropped. For
+                    // example, "/a/b/page.html" gives folder "/a/b/".
+                    if (firstUri.Segments.Length > 0 && firstUri.Segments[firstUri.Segments.Length - 1].IndexOf('.') > 0)
+                    {
+                        localFilePath = string.Join("", firstUri.Segments.Take(firstUri.Segments.Length - 1));
+                    }
+                    else
+                    {
+                        localFilePath = string.Join("", firstUri.Segments);
+                    }
+
+                    switch (wripperProjectLegacy.ProjectRestriction)
+                    {
+                        case ProjectRestrictions.DomainOnly:
+
+                            string domain = host;
+                            var segments = host.Split('.');
+                            // Hosts with three labels become wildcards on the parent domain. Hosts
+                            // with two labels get a wildcard prefix. Any other count is used as it
+                            // is.
+                            if (segments.Length == 3) // split by dots, if it has 3 then it has at least two levels. e.g. a.b.com
+                            {
+                                domain = "*" + host.Substring(host.IndexOf(".", StringComparison.Ordinal)); // e.g *.b.com
+                            }
+                            else if (segments.Length == 2) // e.g a.com
+                            {
+                                domain = "*." + host;
+                            }
+                            schema.AddDomainRestriction(new DomainRestriction(domain));
+                            break;
+
+                        case ProjectRestrictions.SubdomainOnly:
+                            schema.AddDomainRestriction(new DomainRestriction(host));
+                            break;
+
+                        case ProjectRestrictions.FolderOnly:
+                            schema.AddDomainRestriction(new DomainRestriction(host + localFilePath));
+                            break;
+                    }
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+
+
+            // handle filters
+            schema.ParserOptions.Html.ParseEmbeddedJavascript = wripperProjectLegacy.ParseJavascript;
+            schema.ParserOptions.Javascript.Parse = wripperProjectLegacy.ParseJavascript;
+
+            schema.ParserOptions.Html.ParseEmbeddedCss = wripperProjectLegacy.ParseCss;
+            schema.ParserOptions.Css.Parse = wripperProjectLegacy.ParseCss;
+
+            // level starts at zero in xpath documents could start at one and above e.g //div/a[@href='#'] should be written as //div[level=1]/a etc..
+
+            foreach (var pf in wripperProjectLegacy.ParseFilters)
+            {
+                // Legacy levels start at zero and the schema starts at one. For example, level 0
+                // becomes "1".
+                var newFilter = new HtmlFilter(pf.XPath, (pf.Level + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), HtmlFilterTarget.NodeChildren);
+                schema.AddHtmlFilter(newFilter);
+            }
+
+            foreach (var kwf in wripperProjectLegacy.KeywordFilters)
+            {
+                var newKeywordFilter = new ProjectSchema.v01.KeywordFilter();
+
+                newKeywordFilter.Keyword = kwf.Keyword;
+                if (kwf.Level.HasValue)
+                    newKeywordFilter.LevelRange = ProjectSchema.v01.LevelRange.Parse((kwf.Level.Value + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                // Any type other than Allow is treated as Exclude.
+                newKeywordFilter.IncludeExclude = kwf.Type == FilterType.Allow ? ProjectSchema.v01.IncludeExclude.Include : ProjectSchema.v01.IncludeExclude.Exclude;
+
+                switch (kwf.UrlFragmentType)
+                {
+                    case UrlFragment.Complete:
+                        newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.Complete;
+                        break;
+                    case UrlFragment.WithoutFileName:
+                        newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.PathOnly;
+                        break;
+                    case UrlFragment.OnlyFileName:
+                        newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.FilenameOnly;
+                        break;
+                }
+
+                switch (kwf.UrlFilterType)
+                {
+                    case UrlType.Downloaded:
+                        newKeywordFilter.FilterMode = UrlMode.FileDownloadedOnly;
+                        break;
+
+                    case UrlType.Spidered:
+                        newKeywordFilter.FilterMode = UrlMode.FileSpideredOnly;
+                        break;
+
+                    case UrlType.All:
+                        newKeywordFilter.FilterMode = UrlMode.FileLinksSpideredAndDownloaded;
+                        break;
+                }
+                schema.AddKeywordFilter(newKeywordFilter);
+            }
+
+            // handle project types
+            if (wripperProjectLegacy is SearchProject)
+            {
+                schema.ProjectType = SchemaProjectType.SearchRobot;
+                var sp = (wripperProjectLegacy as SearchProject);
+                schema.ProviderName = sp.ProviderName;
+                schema.AddParameter("[SEARCHQUERY]", sp.SearchPhrase);
+            }
+            else if (wripperProjectLegacy is OfflineBrowseProject)
+            {
+                schema.ProjectType = SchemaProjectType.OfflineBrowse;
+            }
+            else if (wripperProjectLegacy is MirrorProject)
+            {
+                schema.ProjectType = SchemaProjectType.BasicMirror;
+            }
+            else // its the spider project or file rip project
+            {
+                schema.ProjectType = SchemaProjectType.NCollector;
+                // handle file ripper settings, if any.
+                var frProject = wripperProjectLegacy as FileRipProject;
+                if (frProject != null) // way of testing if this is filerip project.
+                {
+                    foreach (string key in frProject.FileRipExtensions)
+                    {
+                        schema.DownloaderOptions.AddExtension(key);
+                    }
+
+                    schema.DownloaderOptions.FlatFolderStructure = frProject.FlatFolderStructure;
+                    // A zero in the legacy values means no bound, which maps to null.
+                    schema.SetImageDimensionRestriction(frProject.ImageDimensionMinSize.X == 0 ? (int?)null : frProject.ImageDimensionMinSize.X,
+                        frProject.ImageDimensionMinSize.Y == 0 ? (int?)null : frProject.ImageDimensionMinSize.Y,
+                        frProject.ImageDimensionMaxSize.X == 0 ? (int?)null : frProject.ImageDimensionMaxSize.X,
+                        frProject.ImageDimensionMaxSize.Y == 0 ? (int?)null : frProject.ImageDimensionMaxSize.Y);
+                    schema.SetSizeRestriction(frProject.FileRipMinSize == 0 ? (int?)null : frProject.FileRipMinSize,
+                        frProject.FileRipMaxSize == 0 ? (int?)null : frProject.FileRipMaxSize);
+
+                    if (frProject.ScanOnlyTextHTMLForLinks)
+                    {
+                        schema.ParserOptions.ParseOnlyHtmlText();
+                    }
+
+                    if (frProject.ExtractOnlyFilesWithRightExtensionAtLastLevel)
+                    {
+                        // The rule applies only with a level limit and at least one extension.
+                        // Each extension then becomes a range from the limit upward, for example
+                        // "3-".
+                        if (schema.LevelLimit.HasValue && schema.DownloaderOptions.HasExtensions())
+                        {
+                            // set it for all
+                            foreach (var extension in schema.DownloaderOptions.Extensions)
+                            {
+                                extension.Level = ProjectSchema.v01.LevelRange.Parse((schema.LevelLimit.Value) + "" + "-");
+                            }
+                        }
+                    }
+                }
+            }
+            schema.EnsureTargetFolder(); // for safety cause it might not exist so we need to target defiunitively to write
+            return schema;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace NCollectorStudio.ProjectSchema.v01
+{
+    /// <summary>
+    /// Translate flag for RSS within TranslatorOptions.
+    /// </summary>
+    public class RssTranslatorOptions
+    {
+        public bool Translate { get; set; }
+    }
+}
