@@ -82,8 +82,8 @@ namespace Garsalix.Net.NCollector.Converters.NeoDownloader {
                                         p.KeywordFilters.Add(new KeywordFilter() {
                                             Keyword = v,
                                             IncludeExclude = IncludeExclude.Exclude,
-                                            FilterMode = UrlMode.Contains,
-                                            UrlFragment = UrlFragment.FullUrl
+                                            FilterMode = UrlMode.All,
+                                            UrlFragment = UrlFragment.Complete
                                         });
                                     } else if (key.Equals("RestrictiveFilters")) {
                                     } else if (key.StartsWith("RestrictiveFilter")) {
@@ -91,8 +91,8 @@ namespace Garsalix.Net.NCollector.Converters.NeoDownloader {
                                         p.KeywordFilters.Add(new KeywordFilter() {
                                             Keyword = v,
                                             IncludeExclude = IncludeExclude.Include,
-                                            FilterMode = UrlMode.Contains,
-                                            UrlFragment = UrlFragment.FullUrl
+                                            FilterMode = UrlMode.All,
+                                            UrlFragment = UrlFragment.Complete
                                         });
                                     }
                                 } else if (section == "SizeFilters") {

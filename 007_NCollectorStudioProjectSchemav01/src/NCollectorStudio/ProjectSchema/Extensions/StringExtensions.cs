@@ -11,7 +11,7 @@ namespace NCollectorStudio.ProjectSchema.Extensions
     {
         public static T FromFormattedJsv<T>(this string @this)
         {
-            return ServiceStack.Text.StringExtensions.FromJsv<T>(UnformatJsv(@this));
+            return ServiceStack.StringExtensions.FromJsv<T>(UnformatJsv(@this));
         }
 
         /// <summary>
