@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Nito.AsyncEx;
 using NCollectorStudio.Repository.Core;
+using ServiceStack;
 using ServiceStack.Text;
 
 namespace NCollectorStudio.Repository

@@ -11,13 +11,13 @@ using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
 using Lucene.Net.Util;
 using NCollectorStudio.Repository.Core;
+using ServiceStack;
 using ServiceStack.Text;
-using Version = Lucene.Net.Util.Version;
 
 namespace NCollectorStudio.Repository
 {
@@ -100,15 +100,15 @@ namespace NCollectorStudio.Repository
 
 			// This check happens before any writer is opened, so in Start mode it reflects what
 			// was on disk before this run.
-			bool sessionLinkRepositoryExists = IndexReader.IndexExists(_luceneDirectory);
+			bool sessionLinkRepositoryExists = DirectoryReader.IndexExists(_luceneDirectory);
 
 			// Open up for previously created link repository
 			if (_mode == ProjectRepositoryMode.Continue)
 			{
 				FSDirectory previousLuceneDirectory = FSDirectory.Open(new DirectoryInfo(indexPreviousRunDirectory));
-				if (IndexReader.IndexExists(previousLuceneDirectory))
+				if (DirectoryReader.IndexExists(previousLuceneDirectory))
 				{
-					_previousRunSearcher = new IndexSearcher(previousLuceneDirectory);
+					_previousRunSearcher = new IndexSearcher(DirectoryReader.Open(previousLuceneDirectory));
 				}
 			}
 			else if (_mode == ProjectRepositoryMode.Start & sessionLinkRepositoryExists)
@@ -131,9 +131,9 @@ namespace NCollectorStudio.Repository
 				}
 
 				FSDirectory previousLuceneDirectory = FSDirectory.Open(new DirectoryInfo(indexPreviousRunDirectory));
-				if (IndexReader.IndexExists(previousLuceneDirectory))
+				if (DirectoryReader.IndexExists(previousLuceneDirectory))
 				{
-					_previousRunSearcher = new IndexSearcher(previousLuceneDirectory);
+					_previousRunSearcher = new IndexSearcher(DirectoryReader.Open(previousLuceneDirectory));
 				}
 			}
 
@@ -144,13 +144,13 @@ namespace NCollectorStudio.Repository
 			{
 				// Completely recreate the link repository
 				case ProjectRepositoryMode.ReCreate:
-					_analyzer = new StandardAnalyzer(Version.LUCENE_30);
-					// Passing true for create discards any existing documents in the index.
-					_writer = new IndexWriter(_luceneDirectory, _analyzer, true, IndexWriter.MaxFieldLength.UNLIMITED);
+					_analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
+					// OpenMode CREATE discards any existing documents in the index.
+					_writer = new IndexWriter(_luceneDirectory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _analyzer) { OpenMode = OpenMode.CREATE });
 					break;
 				// Use previously created link repository to continue from where execution was last stopped
 				case ProjectRepositoryMode.Continue:
-					_analyzer = new StandardAnalyzer(Version.LUCENE_30);
+					_analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
 					if (IndexWriter.IsLocked(_luceneDirectory))
 					{
 						Log.WarningMessage(string.Format("Locked lucene index found at \"{0}\". Attempting unlock.", _indexDirectory));
@@ -158,7 +158,7 @@ namespace NCollectorStudio.Repository
 						// fail, so it is cleared first.
 						IndexWriter.Unlock(_luceneDirectory);
 					}
-					_writer = new IndexWriter(_luceneDirectory, _analyzer, IndexWriter.MaxFieldLength.UNLIMITED);
+					_writer = new IndexWriter(_luceneDirectory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _analyzer) { OpenMode = OpenMode.CREATE_OR_APPEND });
 
 					var query = new MatchAllDocsQuery();
 					var searcher = GetSearcher();
@@ -208,13 +208,13 @@ namespace NCollectorStudio.Repository
 					break;
 				// Start clean
 				case ProjectRepositoryMode.Start:
-					_analyzer = new StandardAnalyzer(Version.LUCENE_30);
+					_analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
 					if (IndexWriter.IsLocked(_luceneDirectory))
 					{
 						Log.WarningMessage(string.Format("Locked lucene index found at \"{0}\". Attempting unlock.", _indexDirectory));
 						IndexWriter.Unlock(_luceneDirectory);
 					}
-					_writer = new IndexWriter(_luceneDirectory, _analyzer, IndexWriter.MaxFieldLength.UNLIMITED);
+					_writer = new IndexWriter(_luceneDirectory, new IndexWriterConfig(LuceneVersion.LUCENE_48, _analyzer) { OpenMode = OpenMode.CREATE_OR_APPEND });
 					if (sessionLinkRepositoryExists)
 					{
 						// Only Success and Preview links mark a local path as taken, matching the
@@ -258,21 +258,23 @@ namespace NCollectorStudio.Repository
 				{
 					if (_mode == ProjectRepositoryMode.ReadOnly)
 					{
-						// The second argument opens the reader read-only, since no writer exists
-						// in this mode.
-						_searcher = IndexReader.IndexExists(_luceneDirectory) ? new IndexSearcher(_luceneDirectory, true) : null;
+						// A directory reader is always read-only, and no writer exists in this
+						// mode.
+						_searcher = DirectoryReader.IndexExists(_luceneDirectory) ? new IndexSearcher(DirectoryReader.Open(_luceneDirectory)) : null;
 					}
 					else
 					{
-						_searcher = new IndexSearcher(_writer.GetReader());
+						_searcher = new IndexSearcher(DirectoryReader.Open(_writer, true));
 					}
 				}
 				else if (_mode != ProjectRepositoryMode.ReadOnly)
 				{
-					if (_searcher.IndexReader != _writer.GetReader())
+					var reader = DirectoryReader.OpenIfChanged((DirectoryReader)_searcher.IndexReader, _writer, true);
+					if (reader != null)
 					{
 						Log.InfoMessage("The reader used by the searcher is different from the writer, so recreating the searcher");
-						_searcher = new IndexSearcher(_writer.GetReader());
+						_searcher.IndexReader.Dispose();
+						_searcher = new IndexSearcher(reader);
 					}
 				}
 			}
@@ -319,8 +321,7 @@ namespace NCollectorStudio.Repository
 			var serialized = new Field(LUCENE_FIELD_SERIALIZED, sessionLink.ToJsv(), Field.Store.YES, Field.Index.NO);
 
 			// Add level as numeric field, searchable but unstored
-			var level = new NumericField(LUCENE_FIELD_LEVEL, Field.Store.NO, true);
-			level.SetIntValue(sessionLink.Level);
+			var level = new Int32Field(LUCENE_FIELD_LEVEL, sessionLink.Level, Field.Store.NO);
 
 			var document = new Document();
 			document.Add(id);
@@ -333,13 +334,15 @@ namespace NCollectorStudio.Repository
 			if (sessionLink.Priority == SessionLinkPriority.High)
 			{
 				// A boost only changes relevance scores, so higher-priority queued links tend to
-				// come first in a LoadBatch result.
-				document.Boost = 1.2f;
+				// come first in a LoadBatch result; Lucene 4 has no document boost, so the status
+				// field, which every status query matches, carries it. Norms keep a boost only in
+				// steps of a quarter near 1, so 1.2 would be stored as 1 and High must be 1.25.
+				status.Boost = 1.25f;
 			}
 
 			if (sessionLink.Priority == SessionLinkPriority.Low)
 			{
-				document.Boost = 0.8f;
+				status.Boost = 0.8f;
 			}
 
 			return document;
@@ -348,7 +351,7 @@ namespace NCollectorStudio.Repository
 		private SessionLink FromDocument(Document document)
 		{
 			// Only the JSV blob is read back; the indexed fields exist just for searching.
-			return document.GetField(LUCENE_FIELD_SERIALIZED).StringValue.FromJsv<SessionLink>();
+			return document.GetField(LUCENE_FIELD_SERIALIZED).GetStringValue().FromJsv<SessionLink>();
 		}
 
 		/// <summary>
@@ -370,7 +373,7 @@ namespace NCollectorStudio.Repository
 		public void SaveLink(SessionLink sessionLink)
 		{
 			// Update document
-			var term = _idTermTemplate.CreateTerm(sessionLink.RequestUri);
+			var term = new Term(LUCENE_FIELD_ID, sessionLink.RequestUri);
 			// UpdateDocument deletes any document with the same id term and then adds this one, so
 			// a URI is stored at most once.
 			_writer.UpdateDocument(term, ToDocument(sessionLink));
@@ -447,7 +450,7 @@ namespace NCollectorStudio.Repository
 		{
 			if (_previousRunSearcher != null)
 			{
-				var query = new TermQuery(_idTermTemplate.CreateTerm(requestUri));
+				var query = new TermQuery(new Term(LUCENE_FIELD_ID, requestUri));
 				var topDocs = _previousRunSearcher.Search(query, 1);
 				// Ids are not analyzed, so only an exact URI match is found.
 				return topDocs.ScoreDocs.Length == 0 ? null : FromDocument(_previousRunSearcher.Doc(topDocs.ScoreDocs[0].Doc));
@@ -468,10 +471,10 @@ namespace NCollectorStudio.Repository
 		{
 			// Finish any existing Lucene work
 			if (_searcher != null)
-				_searcher.Dispose();
+				_searcher.IndexReader.Dispose();
 
 			if (_previousRunSearcher != null)
-				_previousRunSearcher.Dispose();
+				_previousRunSearcher.IndexReader.Dispose();
 
 			_searcher = null;
 
@@ -501,8 +504,8 @@ namespace NCollectorStudio.Repository
 			Query query;
 			if (!string.IsNullOrEmpty(searchQuery))
 			{
-				var analyzer = new StandardAnalyzer(Version.LUCENE_30);
-				var queryParser = new QueryParser(Version.LUCENE_30, LUCENE_FIELD_SEARCH, analyzer);
+				var analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
+				var queryParser = new QueryParser(LuceneVersion.LUCENE_48, LUCENE_FIELD_SEARCH, analyzer);
 				queryParser.AllowLeadingWildcard = true;
 
 				// The term is wrapped in wildcards for a substring match, which is why leading
@@ -551,8 +554,8 @@ namespace NCollectorStudio.Repository
 			// Search for links
 			if (!string.IsNullOrEmpty(searchQuery))
 			{
-				var analyzer = new StandardAnalyzer(Version.LUCENE_30);
-				var queryParser = new QueryParser(Version.LUCENE_30, LUCENE_FIELD_SEARCH, analyzer);
+				var analyzer = new StandardAnalyzer(LuceneVersion.LUCENE_48);
+				var queryParser = new QueryParser(LuceneVersion.LUCENE_48, LUCENE_FIELD_SEARCH, analyzer);
 				queryParser.AllowLeadingWildcard = true;
 
 				searchQuery = "*" + searchQuery + "*";
@@ -589,9 +592,10 @@ namespace NCollectorStudio.Repository
 			{
 				// On a parse error, every character other than word characters, dots, @ and
 				// hyphens becomes a space, and parsing is tried once more; an exception from this
-				// second parse is not caught.
+				// second parse is not caught. The spaces left by the wildcards are trimmed so an
+				// operator at either end is the first or last word.
 				string removedQuote = Regex.Replace(query, @"[^\w\.@-]", " ");
-				removedQuote = LowerFirstAndLastWordInString(removedQuote);
+				removedQuote = LowerFirstAndLastWordInString(removedQuote.Trim());
 				rvalue = queryParser.Parse(removedQuote);
 			}
 
@@ -636,7 +640,7 @@ namespace NCollectorStudio.Repository
 
 			// Level is indexed as a numeric field, so the equality match has to be a range with
 			// both ends inclusive.
-			var query = NumericRangeQuery.NewIntRange(LUCENE_FIELD_LEVEL, level, level, true, true);
+			var query = NumericRangeQuery.NewInt32Range(LUCENE_FIELD_LEVEL, level, level, true, true);
 			var hits = searcher.Search(query, int.MaxValue);
 
 			foreach (ScoreDoc scoreDoc in hits.ScoreDocs)

@@ -1,7 +1,7 @@
 namespace NCollectorStudio.Repository.Core
 {
 	/// <summary>
-	/// High gets a search boost of 1.2 and Low 0.8, while Medium keeps the default.
+	/// High gets a search boost of 1.25 and Low 0.8, while Medium keeps the default.
 	/// </summary>
 	public enum SessionLinkPriority
 	{
