@@ -25,9 +25,9 @@ namespace Garsalix.Net.NCollector.ConfigurationRepository
         /// The defaults sit under the user's Personal folder and are only used when the stored
         /// folder is empty or cannot be created.
         /// </summary>
-        private readonly string _defaultDownloadsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NCollector", "Downloads");
-        private readonly string _defaultProjectsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NCollector", "Projects");
-        private readonly string _defaultProvidersFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NCollector", "SearchProviders");
+        private readonly string _defaultDownloadsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "NCollector", "Downloads");
+        private readonly string _defaultProjectsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "NCollector", "Projects");
+        private readonly string _defaultProvidersFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "NCollector", "SearchProviders");
         private readonly string _applicationPath;
 
         private static WebripperConfiguration _instance;

@@ -45,7 +45,7 @@ namespace Schema.Tests
             var config = WebripperConfiguration.Instance;
             config.DownloadsFolder = "";
             config.ProvidersFolder = null;
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents");
             Assert.Equal(Path.Combine(home, "NCollector", "Downloads"), config.DownloadsFolder);
             Assert.True(Directory.Exists(config.ProvidersFolder));
             Assert.Equal(Path.Combine(home, "NCollector", "SearchProviders"), config.ProvidersFolder);
