@@ -430,13 +430,11 @@ namespace NCollectorStudio.Repository
 			if (_previousLoadEmpty && !_moreIsQueued)
 				return null;
 
+			// Cleared before the search, so a link queued while it runs is not lost.
+			_moreIsQueued = false;
 			var result = LoadWithStatus(SessionLinkStatus.Queued, null, batchSize);
 
 			_previousLoadEmpty = result.Count == 0;
-			if (_previousLoadEmpty)
-			{
-				_moreIsQueued = false;
-			}
 			return result;
 
 		}

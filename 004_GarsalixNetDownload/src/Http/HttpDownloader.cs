@@ -12,6 +12,7 @@ namespace Garsalix.Net.Download.Http {
   /// </summary>
   public class HttpDownloader : BaseDownloader {
     private static readonly ILog Log = Utils.Log.For(typeof(HttpDownloader));
+    private long _serverTimeStamp = -1;
 
     /// <summary>
     /// Hides the base property with a typed view of the same stored object, so BaseDownloader sees
@@ -64,6 +65,12 @@ namespace Garsalix.Net.Download.Http {
           }
           // Save the actual urls
           ServerUri = WebResponse.ResponseUri;
+          // Read now: the response is closed before the spider asks for the time stamp.
+          try {
+            _serverTimeStamp = WebResponse.LastModified.ToFileTimeUtc();
+          } catch (Exception exc) {
+            Log.ErrorMessage("Failed to read the timestamp of the remote resource", exc);
+          }
           try {
             if (WebResponse.Headers["Content-Disposition"] != null) {
               // Resolve the filename from the Content-Disposition header
@@ -142,12 +149,7 @@ namespace Garsalix.Net.Download.Http {
         if (WebResponse == null) {
           return -1;
         }
-        try {
-          return WebResponse.LastModified.ToFileTimeUtc();
-        } catch (Exception exc) {
-          Log.ErrorMessage("Failed to read the timestamp of the remote resource", exc);
-          return -1;
-        }
+        return _serverTimeStamp;
       }
     }
   }
