@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Garsalix.Utils;
 using Garsalix.Utils.Interfaces;
+using ILog = Garsalix.Utils.Interfaces.ILog;
 using Caliburn.Micro;
 using NCollectorStudio.Repository;
 using NCollectorStudio.Repository.Core;
@@ -19,7 +20,7 @@ namespace Garsalix.Net.NCollector.Core
     public sealed class LinkManager : PropertyChangedBase, IProgressingComponent
     {
         /// <summary>
-        /// Holds links already loaded from the repository and marked Processing but not yet handed
+        /// Holds links already loaded from the repository and marked InProgress but not yet handed
         /// out.
         /// </summary>
         private readonly ConcurrentQueue<WebripperLink> _queue;
@@ -247,9 +248,9 @@ namespace Garsalix.Net.NCollector.Core
         private WebripperLink InitWebripperLink(SessionLink sessionLink)
         {
             var webripperLink = new WebripperLink(sessionLink);
-            // Marking the link Processing is saved so a later LoadBatch call can skip it, as long
+            // Marking the link InProgress is saved so a later LoadBatch call can skip it, as long
             // as the repository filters on status.
-            sessionLink.Status = SessionLinkStatus.Processing;
+            sessionLink.Status = SessionLinkStatus.InProgress;
             _repository.SaveLink(sessionLink);
 
             return webripperLink;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Garsalix.Net.NCollector.Core.Properties;
 using Garsalix.Utils;
 using NCollectorStudio.ProjectSchema.v01;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Policy;
 using System.Text;
 using System.Threading;
-using Garsalix.Net.NCollector.Core.Metadata;
 using Garsalix.Parser;
 using Garsalix.Utils;
 using Garsalix.Utils.Interfaces;
@@ -396,7 +395,7 @@ namespace Garsalix.Net.NCollector.Core
 		private string GenerateNonFlatDownloadPathFromUri(string baseDirectory)
 		{
 			var str = Path.Combine(baseDirectory, ResponseUri.Scheme + "." + ResponseUri.Host + SafeLocalPath(ResponseUri.LocalPath))
-				.Replace('/', '\\');
+				.Replace('/', Path.DirectorySeparatorChar);
 			return str;
 		}
 
@@ -430,7 +429,7 @@ namespace Garsalix.Net.NCollector.Core
 			{
 				path = Path.Combine(baseDirectory, RemoveIllegalFileNameCharacters(filename));
 			}
-			path = path.Replace('/', '\\');
+			path = path.Replace('/', Path.DirectorySeparatorChar);
 
 			return path;
 		}
@@ -469,7 +468,7 @@ namespace Garsalix.Net.NCollector.Core
 		{
 			// A null extension becomes ".tmp"; an empty string is kept as is.
 			if (extension == null) extension = TMP_FILE_EXTENSION;
-			return baseDir + "\\special\\" + Interlocked.Increment(ref _uniqueFileNameCounter) + extension;
+			return Path.Combine(baseDir, "special", Interlocked.Increment(ref _uniqueFileNameCounter) + extension);
 		}
 
 		private static readonly char[] _illegalFileNameChars = System.IO.Path.GetInvalidFileNameChars();

@@ -158,7 +158,7 @@ namespace Garsalix.Net.NCollector.Core.Import
             {
                 // Legacy levels start at zero and the schema starts at one. For example, level 0
                 // becomes "1".
-                var newFilter = new HtmlFilter(pf.XPath, (pf.Level + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), HtmlFilterTarget.NodeChildren);
+                var newFilter = new HtmlFilter(pf.XPath, (pf.Level + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), HtmlFilterTarget.All);
                 schema.AddHtmlFilter(newFilter);
             }
 
@@ -169,8 +169,8 @@ namespace Garsalix.Net.NCollector.Core.Import
                 newKeywordFilter.Keyword = kwf.Keyword;
                 if (kwf.Level.HasValue)
                     newKeywordFilter.LevelRange = ProjectSchema.v01.LevelRange.Parse((kwf.Level.Value + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
-                // Any type other than Allow is treated as Exclude.
-                newKeywordFilter.IncludeExclude = kwf.Type == FilterType.Allow ? ProjectSchema.v01.IncludeExclude.Include : ProjectSchema.v01.IncludeExclude.Exclude;
+                // Any type other than Include is treated as Exclude.
+                newKeywordFilter.IncludeExclude = kwf.Type == FilterType.Include ? ProjectSchema.v01.IncludeExclude.Include : ProjectSchema.v01.IncludeExclude.Exclude;
 
                 switch (kwf.UrlFragmentType)
                 {
@@ -178,25 +178,25 @@ namespace Garsalix.Net.NCollector.Core.Import
                         newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.Complete;
                         break;
                     case UrlFragment.WithoutFileName:
-                        newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.PathOnly;
+                        newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.WithoutFileName;
                         break;
                     case UrlFragment.OnlyFileName:
-                        newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.FilenameOnly;
+                        newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.OnlyFileName;
                         break;
                 }
 
                 switch (kwf.UrlFilterType)
                 {
                     case UrlType.Downloaded:
-                        newKeywordFilter.FilterMode = UrlMode.FileDownloadedOnly;
+                        newKeywordFilter.FilterMode = UrlMode.Downloaded;
                         break;
 
                     case UrlType.Spidered:
-                        newKeywordFilter.FilterMode = UrlMode.FileSpideredOnly;
+                        newKeywordFilter.FilterMode = UrlMode.Spidered;
                         break;
 
                     case UrlType.All:
-                        newKeywordFilter.FilterMode = UrlMode.FileLinksSpideredAndDownloaded;
+                        newKeywordFilter.FilterMode = UrlMode.All;
                         break;
                 }
                 schema.AddKeywordFilter(newKeywordFilter);
@@ -205,22 +205,22 @@ namespace Garsalix.Net.NCollector.Core.Import
             // handle project types
             if (wripperProjectLegacy is SearchProject)
             {
-                schema.ProjectType = SchemaProjectType.SearchRobot;
+                schema.ProjectType = SchemaProjectType.Search;
                 var sp = (wripperProjectLegacy as SearchProject);
                 schema.ProviderName = sp.ProviderName;
                 schema.AddParameter("[SEARCHQUERY]", sp.SearchPhrase);
             }
             else if (wripperProjectLegacy is OfflineBrowseProject)
             {
-                schema.ProjectType = SchemaProjectType.OfflineBrowse;
+                schema.ProjectType = SchemaProjectType.OfflineBrowser;
             }
             else if (wripperProjectLegacy is MirrorProject)
             {
-                schema.ProjectType = SchemaProjectType.BasicMirror;
+                schema.ProjectType = SchemaProjectType.Mirror;
             }
             else // its the spider project or file rip project
             {
-                schema.ProjectType = SchemaProjectType.NCollector;
+                schema.ProjectType = SchemaProjectType.Downloader;
                 // handle file ripper settings, if any.
                 var frProject = wripperProjectLegacy as FileRipProject;
                 if (frProject != null) // way of testing if this is filerip project.

@@ -6,7 +6,6 @@ using System.Text;
 using Garsalix.Utils;
 using Garsalix.Utils.Interfaces;
 using HtmlAgilityPack;
-using NCollectorStudio.Core.LinkTranslator;
 using NCollectorStudio.Repository.Core;
 using Garsalix.Parser;
 using Garsalix.Parser.Web;
@@ -363,7 +362,7 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             if (node.Attributes[attribute] == null)
                 return false;
 
-            string link = node.Attributes[attribute].Value;
+            string link = node.Attributes[attribute].DeEntitizeValue;
             // Mail, script, in-page anchor and data URI values are left as they are.
             if (IsUnTranslatable(link))
                 return false;

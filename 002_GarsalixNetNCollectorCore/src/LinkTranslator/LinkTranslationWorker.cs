@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Garsalix.Net.NCollector.Core.Spider;
 using System.Linq;
 using Garsalix.Utils.Interfaces;
+using ILog = Garsalix.Utils.Interfaces.ILog;
 using System;
 using Caliburn.Micro;
 using System.Linq.Expressions;
@@ -192,7 +193,7 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
         {
             // Only fresh, successfully fetched documents with a known mime type and an existing
             // local file are rewritten.
-            if (link == null || link.Status != SessionLinkStatus.OK || link.MimeType == null || !link.Fresh || String.IsNullOrEmpty(link.LocalFullPath) || !File.Exists(link.LocalFullPath))
+            if (link == null || link.Status != SessionLinkStatus.Success || link.MimeType == null || !link.Fresh || String.IsNullOrEmpty(link.LocalFullPath) || !File.Exists(link.LocalFullPath))
             {
                 return false;
             }

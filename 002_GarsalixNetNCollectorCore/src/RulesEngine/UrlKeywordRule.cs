@@ -1,5 +1,7 @@
+using System;
+using System.IO;
 using System.Text.RegularExpressions;
-using Garsalix.Net.NCollector.Core.Spider;
+using Garsalix.Utils.Interfaces;
 using NCollectorStudio.ProjectSchema.v01;
 
 namespace Garsalix.Net.NCollector.Core.RulesEngine
@@ -9,79 +11,96 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
     /// </summary>
     public abstract class UrlKeywordRule : FilterRuleBase
     {
-        private readonly bool _isRegexKeyWord;
-        private readonly bool _isLevelRangeFilter;
-        private readonly KeywordFilter _keywordFilter;
-        private readonly LevelRange _levelRange;
-        private readonly string _keyWord;
-        private readonly Regex _regularExpression;
+        private static ILog Log = Garsalix.Utils.Log.For(typeof(UrlKeywordRule));
 
-        /// <summary>
-        /// Initializes a new instance of the UrlKeywordRule class.
-        /// </summary>
-        protected UrlKeywordRule(KeywordFilter keywordFilter)
+        private readonly KeywordFilter _keywordFilter;
+        private readonly Regex _regex;
+
+        public UrlKeywordRule(KeywordFilter keywordFilter)
         {
             _keywordFilter = keywordFilter;
-            // In regex mode, IncludeExclude and the level range are ignored; a link passes only
-            // when the pattern matches.
-            _isRegexKeyWord = keywordFilter.FilterMode == UrlMode.RegEx;
-
-            if (!_isRegexKeyWord)
+            try
             {
-                // The keyword and the url are both lowercased, so plain keyword matching ignores
-                // case.
-                _keyWord = keywordFilter.Keyword.ToLower();
-                _isLevelRangeFilter = keywordFilter.IsLevelRangeFilter;
-
-                if (_isLevelRangeFilter)
-                {
-                    _levelRange = keywordFilter.LevelRange;
-                }
+                // An invalid pattern leaves _regex null, which makes VerifyKeyword accept every
+                // url instead of failing construction.
+                _regex = new Regex(_keywordFilter.Keyword, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             }
-            else
+            catch (ArgumentException e)
             {
-                _regularExpression = new Regex(keywordFilter.Keyword, RegexOptions.Compiled | RegexOptions.IgnoreCase);
+                Log.WarningMessage("The supplied Regex expression is not valid", e);
             }
         }
 
-        /// <summary>
-        /// Analyzes the given file name against the provided level and returns the rule result
-        /// </summary>
-        /// <param name="fileName">The url/filename to be checked.</param>
-        /// <param name="level">The file level.</param>
-        /// <returns></returns>
-        protected RuleResult EvaluateRule(string fileName, int level)
+        public KeywordFilter KeywordFilter
         {
-            if (_isLevelRangeFilter)
+            get { return _keywordFilter; }
+        }
+
+        protected RuleResult EvaluateRule(string requestUri, int level)
+        {
+            // Outside the configured depth range an Include filter rejects the url and an Exclude
+            // filter accepts it, without looking at the pattern.
+            if (!_keywordFilter.LevelRange.IsWithin(level))
             {
-                // Outside the level range the filter does not apply and the link passes. Example:
-                // a filter limited to level 3 lets every level-2 link through.
-                if (!_levelRange.IsWithin(level))
+                if (_keywordFilter.IncludeExclude == IncludeExclude.Include)
                 {
-                    return new RuleResult(true, null);
+                    return new RuleResult(false, "Aborted by keyword filter.");
+                }
+                return new RuleResult(true, null);
+            }
+
+            if (VerifyKeyword(requestUri))
+            {
+                return new RuleResult(true, null);
+            }
+            return new RuleResult(false, "Aborted by keyword filter.");
+        }
+
+        public bool VerifyKeyword(string url)
+        {
+            // No usable pattern was compiled, so the filter never rejects anything.
+            if (_regex == null)
+            {
+                return true;
+            }
+
+            string fragment = null;
+            if (_keywordFilter.UrlFragment == UrlFragment.Complete)
+            {
+                fragment = url;
+            }
+            else if (_keywordFilter.UrlFragment == UrlFragment.WithoutFileName)
+            {
+                fragment = Path.GetDirectoryName(url);
+            }
+            else if (_keywordFilter.UrlFragment == UrlFragment.OnlyFileName)
+            {
+                // A url ending in a separator has no file name; it is accepted for both Include
+                // and Exclude.
+                if (String.IsNullOrEmpty(Path.GetFileName(url)))
+                {
+                    return true;
+                }
+                // A file name without an extension leaves fragment null, so Include rejects it and
+                // Exclude accepts it. For "a/b/page.html" the fragment is "page".
+                if (Path.HasExtension(url))
+                {
+                    fragment = Path.GetFileNameWithoutExtension(url);
                 }
             }
 
-            var lowerCaseFileName = fileName.ToLower();
-
-            if (_isRegexKeyWord)
+            if (_keywordFilter.IncludeExclude == IncludeExclude.Include)
             {
-                Match result = _regularExpression.Match(lowerCaseFileName);
-
-                return !result.Success
-                           ? new RuleResult(false, "Aborted by keyword filter.")
-                           : new RuleResult(true, null);
+                return fragment != null && _regex.IsMatch(fragment);
             }
 
-            // An include filter rejects a url without the keyword; an exclude filter rejects a url
-            // that contains it.
-            if ((_keywordFilter.IncludeExclude == IncludeExclude.Include && !lowerCaseFileName.Contains(_keyWord)) ||
-                (_keywordFilter.IncludeExclude == IncludeExclude.Exclude && lowerCaseFileName.Contains(_keyWord)))
+            if (_keywordFilter.IncludeExclude == IncludeExclude.Exclude)
             {
-                return new RuleResult(false, "Aborted by keyword filter.");
+                return !(fragment != null && _regex.IsMatch(fragment));
             }
 
-            return new RuleResult(true, null);
+            // Any other IncludeExclude value accepts the url.
+            return true;
         }
     }
 }

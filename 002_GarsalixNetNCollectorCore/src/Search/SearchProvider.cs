@@ -284,8 +284,8 @@ namespace Garsalix.Net.NCollector.Core.Search
                     configuration.AddKeywordFilter(new KeywordFilter
                                                        {
                                                            Keyword = levelLinkExpression.KeywordExpression,
-                                                           FilterMode = UrlMode.And,
-                                                           UrlFragment = UrlFragment.AllUrl,
+                                                           FilterMode = UrlMode.All,
+                                                           UrlFragment = UrlFragment.Complete,
                                                            IncludeExclude = IncludeExclude.Include,
                                                            LevelRange = LevelRange.Parse(levelLinkExpression.Level.ToString(CultureInfo.InvariantCulture))
                                                        });

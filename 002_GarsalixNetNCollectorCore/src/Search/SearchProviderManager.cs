@@ -21,7 +21,7 @@ namespace Garsalix.Net.NCollector.Core.Search
         /// <summary>
         /// Defines the directory where the standard search providers are provided.
         /// </summary>
-        public static readonly string _standardProvidersFolder = WebripperConfiguration.Instance.ApplicationPath + @"searchproviders\";
+        public static readonly string _standardProvidersFolder = Path.Combine(WebripperConfiguration.Instance.ApplicationPath, "searchproviders");
 
         private static SearchProviderManager _instance;
 
@@ -190,7 +190,7 @@ namespace Garsalix.Net.NCollector.Core.Search
                             var filterRuleElement = filterRule as XmlElement;
                             if (filterRuleElement != null)
                             {
-                                var filter = new HtmlFilter(filterRuleElement.GetAttribute("xPath"), filterRuleElement.GetAttribute("level"), HtmlFilterTarget.Href);
+                                var filter = new HtmlFilter(filterRuleElement.GetAttribute("xPath"), filterRuleElement.GetAttribute("level"), HtmlFilterTarget.External);
                                 var searchMode = filterRuleElement.GetAttribute("searchMode");
 
                                 // Only an exact, case-sensitive "Generic" changes the mode. Any

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Garsalix.Net.Download;
 using Garsalix.Net.NCollector.Core.LinkTranslator;
-using Garsalix.Net.NCollector.Core.Properties;
 using Garsalix.Utils;
 using Garsalix.Utils.Interfaces;
 using NCollectorStudio.ProjectSchema.v01;
@@ -34,7 +33,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
 				translator.RemoveJavascript = CurrentConfiguration.TranslatorOptions.Html.RemoveJavascript;
 				CurrentProgressingComponent = translator;
 				Log.InfoMessage("Translating links");
-				translator.TranslateLinks(SessionLinkRepository.LoadWithStatus(SessionLinkStatus.SourceLinksParsed, maximumCount: int.MaxValue));
+				translator.TranslateLinks(SessionLinkRepository.LoadWithStatus(SessionLinkStatus.Success, batchSize: int.MaxValue));
 				Log.InfoMessage("Finished translating links");
 			}
 			await base.PostProcessSession();

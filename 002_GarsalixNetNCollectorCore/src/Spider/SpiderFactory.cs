@@ -13,11 +13,11 @@ namespace Garsalix.Net.NCollector.Core.Spider
 		{
 			if (project != null)
 			{
-				if (project.ProjectType == SchemaProjectType.DeepCopy)
+				if (project.ProjectType == SchemaProjectType.OfflineBrowser)
 				{
 					return new OfflineBrowseSpider(project, runMode);
 				}
-				if (project.ProjectType == SchemaProjectType.FullCopy)
+				if (project.ProjectType == SchemaProjectType.Mirror)
 				{
 					return new MirrorSpider(project, runMode);
 				}

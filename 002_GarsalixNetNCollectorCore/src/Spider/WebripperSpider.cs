@@ -11,14 +11,11 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
-using Garsalix.IO;
 using Garsalix.Net.Download;
-using Garsalix.Net.Download.Collections;
 using Garsalix.Net.Download.Http;
 using Garsalix.Net.Download.InBrowser;
 using Garsalix.Net.NCollector.ConfigurationRepository;
 using Garsalix.Net.NCollector.Core.RulesEngine;
-using Garsalix.Net.NCollector.Core.RulesEngine.ExternalImplementations;
 using HtmlAgilityPack;
 using Nito.AsyncEx;
 using NCollectorStudio.ProjectSchema.v01;
@@ -28,10 +25,7 @@ using Garsalix.Parser;
 using Caliburn.Micro;
 using Garsalix.Utils;
 using Garsalix.Utils.Interfaces;
-using Garsalix.Net.NCollector.Core.RulesEngine.Extensions;
-using Castle.Core;
-
-using Garsalix.Core;
+using ILog = Garsalix.Utils.Interfaces.ILog;
 
 namespace Garsalix.Net.NCollector.Core.Spider
 {
@@ -350,24 +344,24 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     Directory.CreateDirectory(this.CurrentConfiguration.TargetFolder);
                 }
 
-                // Mode mapping: a new run starts an empty repository, Continue only reads the
-                // previous one, and any other mode reads and writes.
-                ProjectRepositoryMode repositoryMode = ProjectRepositoryMode.Read | ProjectRepositoryMode.Write;
-                if (this._runMode == SpiderRunMode.New)
+                // Mode mapping: Restart recreates the repository, Continue resumes the previous
+                // one, and Start keeps it as the previous run.
+                ProjectRepositoryMode repositoryMode = ProjectRepositoryMode.Start;
+                if (this._runMode == SpiderRunMode.Restart)
                 {
-                    repositoryMode = ProjectRepositoryMode.New;
+                    repositoryMode = ProjectRepositoryMode.ReCreate;
                 }
                 else if (this._runMode == SpiderRunMode.Continue)
                 {
-                    repositoryMode = ProjectRepositoryMode.Read;
+                    repositoryMode = ProjectRepositoryMode.Continue;
                 }
                 this._sessionLinkRepository = new SessionLinkRepository(this.CurrentConfiguration.TargetFolder, repositoryMode);
                 this._linkQueue = new LinkManager(this._sessionLinkRepository);
 
-                // A missing state file gives a fresh state. It is marked InProgress before any
+                // A missing state file gives a fresh state. It is marked Running before any
                 // download starts.
                 ProjectState projectState = await ProjectStateRepository.LoadAsync() ?? new ProjectState();
-                projectState.Status = ProjectStatus.InProgress;
+                projectState.Status = ProjectStatus.Running;
                 await ProjectStateRepository.SaveAsync(projectState);
                 
                 // Create the ActionBlock object which is a central part in the Spider implementation because it controls how many concurrent downloads are allowed.
@@ -477,7 +471,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                             // Start links are level 1 and get high priority.
                             sessionLink = new SessionLink(firstUri.AbsoluteUri, 1);
                         }
-                        sessionLink.Status = SessionLinkStatus.InQueue;
+                        sessionLink.Status = SessionLinkStatus.Queued;
                         sessionLink.Priority = SessionLinkPriority.High;
                         sessionLink.RelativeTargetDirectory = urlDefinition.RelativeTargetDirectory;
 
@@ -612,7 +606,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 return;
             }
 
-            if (downloader.Status == DownloadStatus.Finished)
+            if (downloader.Status == DownloadStatus.Success)
             {
                 WebripperLink link = (WebripperLink)downloader.Tag;
 
@@ -635,7 +629,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
             else
             {
                 WebripperLink link = (WebripperLink)downloader.Tag;
-                if (downloader.Status == DownloadStatus.Error)
+                if (downloader.Status == DownloadStatus.Failed)
                 {
                     Log.WarningMessage("Download of the file \"{0}\" finished with the status \"{1}\". The link was found in the source document \"{2}\".", downloader.SourceUri.AbsoluteUri, downloader.Status.ToString(), link.SourcePageAddress);
                     link.SessionLink.Status = SessionLinkStatus.Failed;
@@ -754,7 +748,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 {
                     link.CharSet = downloader.Charset;
                 }
-                // This stops OnDownloadFinished from saving the aborted state over the InQueue
+                // This stops OnDownloadFinished from saving the aborted state over the Queued
                 // state written below.
                 link.DoNotSaveAborted = true;
                 this.AbortDownloader(downloader);
@@ -762,7 +756,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 // will increment CurrentItem a second time. Decrementing here keeps CurrentItem
                 // equal to TotalItems when the job ends.
                 this._linkQueue.DecrementCurrentItem();
-                sessionLink.Status = SessionLinkStatus.InQueue;
+                sessionLink.Status = SessionLinkStatus.Queued;
                 sessionLink.StatusText = null;
                 sessionLink.UseInBrowserDownloader = true;
                 sessionLink.FavIconUrl = link.FavIconUrl;
@@ -779,7 +773,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 hasParser = PluginFactory.Instance.PeekParserAvailable(mimeType);
             }
             // In preview mode a file that no parser or sniffer can read is not kept. It is aborted
-            // and marked DownloadAvailable.
+            // and marked Preview.
             if (this._currentConfiguration.PreviewMode && !hasParser && !PluginFactory.Instance.PeekSnifferAvailable(mimeType))
             {
                 // if no parser exist that analyses the content of the link (aka used in preview mode) we're not interested in downloading the file, so abort.
@@ -820,9 +814,9 @@ namespace Garsalix.Net.NCollector.Core.Spider
             NotifyOfPropertyChange(() => TotalBytesDownloaded);
 
             RuleResult result = this.RulesEngine.EvaluateOnChunkDownloaded(link, downloader);
-            // A link marked DownloadAvailable was stopped as a preview. Otherwise a failing chunk
+            // A link marked Preview was stopped as a preview. Otherwise a failing chunk
             // rule aborts the download and records the reason.
-            if (result.Result && link.SessionLink.Status == SessionLinkStatus.DownloadAvailable)
+            if (result.Result && link.SessionLink.Status == SessionLinkStatus.Preview)
             {
                 this.AbortDownloaderAsPreview(downloader);
             }
@@ -953,15 +947,15 @@ namespace Garsalix.Net.NCollector.Core.Spider
                         {
                             if (htmlFilter.EnabledFor == HtmlFilterTarget.All)
                             {
-                                htmlParser.AddAllParseFilter(htmlFilter.XPath, htmlFilter.SearchMode == HtmlFilterSearchMode.Recursive);
+                                htmlParser.AddAllParseFilter(htmlFilter.XPath, htmlFilter.SearchMode == HtmlFilterSearchMode.Generic);
                             }
                             else if (htmlFilter.EnabledFor == HtmlFilterTarget.Embedded)
                             {
-                                htmlParser.AddEmbeddedParseFilter(htmlFilter.XPath, htmlFilter.SearchMode == HtmlFilterSearchMode.Recursive);
+                                htmlParser.AddEmbeddedParseFilter(htmlFilter.XPath, htmlFilter.SearchMode == HtmlFilterSearchMode.Generic);
                             }
                             else if (htmlFilter.EnabledFor == HtmlFilterTarget.External)
                             {
-                                htmlParser.AddExternalParseFilter(htmlFilter.XPath, htmlFilter.SearchMode == HtmlFilterSearchMode.Recursive);
+                                htmlParser.AddExternalParseFilter(htmlFilter.XPath, htmlFilter.SearchMode == HtmlFilterSearchMode.Generic);
                             }
                         }
                     }
@@ -1091,20 +1085,20 @@ namespace Garsalix.Net.NCollector.Core.Spider
             // link.CharSet must be non-null here, because its WebName is read directly.
             sessionLink.EncodingName = link.CharSet.WebName;
             sessionLink.MimeType = link.MimeType;
-            // Only links whose target is still unknown get a local path or the InMemory state.
-            // Other states set earlier, such as NotDownloaded, are kept.
-            if (sessionLink.Status == SessionLinkStatus.TargetUnknown)
+            // Only links whose target is still unknown get a local path or the Scanned state.
+            // Other states set earlier, such as Aborted, are kept.
+            if (sessionLink.Status == SessionLinkStatus.InProgress)
             {
                 if (downloader.WriteToMemoryStream)
                 {
-                    sessionLink.Status = SessionLinkStatus.InMemory;
+                    sessionLink.Status = SessionLinkStatus.Scanned;
                 }
                 else
                 {
                     sessionLink.LocalRelativePath = FileUtils.GetRelativePath(downloader.DestinationFileName, this.CurrentConfiguration.TargetFolder);
                     sessionLink.LocalFullPath = downloader.DestinationFileName;
                     sessionLink.Extension = link.Extension;
-                    sessionLink.Status = SessionLinkStatus.Downloaded;
+                    sessionLink.Status = SessionLinkStatus.Success;
                 }
             }
             this._sessionLinkRepository.SaveLink(sessionLink);
@@ -1243,7 +1237,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                                 sessionLink.RelativeTargetDirectory = sourceLink.SessionLink.RelativeTargetDirectory;
                             }
 
-                            sessionLink.Status = SessionLinkStatus.InQueue;
+                            sessionLink.Status = SessionLinkStatus.Queued;
                             sessionLink.MimeType = contentLink.MimeType;
                             sessionLink.IsFrameLink = contentLink.IsFrameLink;
                             sessionLink.EncodingName = charset != null ? charset.WebName : null;
@@ -1270,7 +1264,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                             else
                             {
                                 // log links not added to queue
-                                sessionLink.Status = SessionLinkStatus.NotDownloaded;
+                                sessionLink.Status = SessionLinkStatus.Aborted;
                                 sessionLink.StatusText = result.StatusText;
                                 this._sessionLinkRepository.SaveLink(sessionLink);
                             }
@@ -1363,14 +1357,14 @@ namespace Garsalix.Net.NCollector.Core.Spider
         /// </summary>
         protected virtual async Task PostProcessSession()
         {
-            // An aborted run is saved as Stopped and a finished one as Complete.
+            // An aborted run is saved as Aborted and a finished one as Done.
             if (this._cancellationTokenSource.IsCancellationRequested)
             {
-                await SaveProjectStats(ProjectStatus.Stopped);
+                await SaveProjectStats(ProjectStatus.Aborted);
             }
             else
             {
-                await SaveProjectStats(ProjectStatus.Complete);
+                await SaveProjectStats(ProjectStatus.Done);
             }
         }
 
@@ -1414,19 +1408,19 @@ namespace Garsalix.Net.NCollector.Core.Spider
             WebripperLink link = (WebripperLink) downloader.Tag;
             if (markLinkAsAborted)
             {
-                // The three abort modes leave different states. "Aborted" means NotDownloaded with
-                // a reason. "Preview" means DownloadAvailable. The plain mode means Downloaded,
+                // The three abort modes leave different states. "Aborted" sets Aborted with
+                // a reason. "Preview" sets Preview. The plain mode sets Success,
                 // because the file is already up to date or is taken over by another downloader.
-                link.SessionLink.Status = SessionLinkStatus.NotDownloaded;
+                link.SessionLink.Status = SessionLinkStatus.Aborted;
                 link.SessionLink.StatusText = statusText;
             }
             else if (markLinkAsPreview)
             {
-                link.SessionLink.Status = SessionLinkStatus.DownloadAvailable;
+                link.SessionLink.Status = SessionLinkStatus.Preview;
             }
             else
             {
-                link.SessionLink.Status = SessionLinkStatus.Downloaded;
+                link.SessionLink.Status = SessionLinkStatus.Success;
             }
 
             downloader.Abort();
@@ -1472,7 +1466,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     // A favicon named in the page is queued as a level 2 link and gets a normal
                     // local path.
                     SessionLink favIconUrl = new SessionLink(uri.AbsoluteUri, 2);
-                    favIconUrl.Status = SessionLinkStatus.TargetUnknown;
+                    favIconUrl.Status = SessionLinkStatus.InProgress;
                     this._sessionLinkRepository.SetHandled(favIconUrl.RequestUri);
 
                     this._linkQueue.AddLink(favIconUrl);
@@ -1486,11 +1480,11 @@ namespace Garsalix.Net.NCollector.Core.Spider
             if (uri == null && sessionLink != null)
             {
                 // try the default
-                favIconLocalPath = this.CurrentConfiguration.TargetFolder + "\\favicon.ico";
+                favIconLocalPath = Path.Combine(this.CurrentConfiguration.TargetFolder, "favicon.ico");
 
                 Uri requestUri = new Uri(sessionLink.RequestUri);
 
-                uri = new Uri(requestUri.Scheme + "://" + requestUri.Host + "/favicon.ico");
+                uri = new Uri(requestUri.Scheme + "://" + requestUri.Authority + "/favicon.ico");
                 sessionLink.FavIconUrl = uri.AbsoluteUri;
             }
 
@@ -1522,7 +1516,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
         {
             // Only a finished download sets the icon, in both the spider and the project
             // configuration.
-            if (downloader.Status == DownloadStatus.Finished)
+            if (downloader.Status == DownloadStatus.Success)
             {
                 this.FavouriteIcon = downloader.DestinationFileName;
                 this.CurrentConfiguration.FavoriteIcon = downloader.DestinationFileName;

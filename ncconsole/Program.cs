@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using Garsalix.Net.NCollector.Core;
+using Garsalix.Net.NCollector.Core.Spider;
+using NCollectorStudio.ProjectSchema.v01;
+
+namespace ncconsole
+{
+    /// <summary>
+    /// Loads the project named by -load and runs it to its end.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 1 && args[0] == "/?")
+            {
+                Console.WriteLine("Usage: ncconsole -load <project file>\n  -load <project file>  runs the project to its end; it cannot be combined with other options.");
+                return 0;
+            }
+            ProjectSchema project = ProjectFactory.InitializeWebRipperProjectFromCommandLineArguments(args);
+            if (project == null)
+            {
+                return 1;
+            }
+            MimeHelper.Init(Path.Combine(AppContext.BaseDirectory, "mimetypes.txt"));
+            SpiderFactory.CreateSpiderFromProject(project, SpiderRunMode.Start).Start().GetAwaiter().GetResult();
+            return 0;
+        }
+    }
+}
