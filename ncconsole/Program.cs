@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Garsalix.Net.NCollector.Core;
 using Garsalix.Net.NCollector.Core.Spider;
 using NCollectorStudio.ProjectSchema.v01;
@@ -23,6 +24,8 @@ namespace ncconsole
             {
                 return 1;
             }
+            // Pages and headers name Windows code pages (windows-1252 and others) as their charset.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             MimeHelper.Init(Path.Combine(AppContext.BaseDirectory, "mimetypes.txt"));
             SpiderFactory.CreateSpiderFromProject(project, SpiderRunMode.Start).Start().GetAwaiter().GetResult();
             return 0;
