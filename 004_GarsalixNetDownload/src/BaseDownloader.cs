@@ -94,6 +94,8 @@ namespace Garsalix.Net.Download {
           // Rewound so the caller reads the memory stream from the start.
           _outStream.Position = 0;
         }
+      } catch (OperationCanceledException) when (_cancellationTokenSource.IsCancellationRequested) {
+        // An abort from another thread cancels the pending read or write; it ends Aborted below.
       } catch (Exception e) {
         Log.ErrorMessage("An error occurred while reading a response from the protocol.", e);
         ChangeStatus(DownloadStatus.Failed, "An error occurred while reading a response from the protocol");
@@ -104,7 +106,7 @@ namespace Garsalix.Net.Download {
         // Runs on every path, including the failure return in the catch block.
         WebResponse?.Close();
       }
-      // Reached when the loop stopped on the cancellation check rather than through an exception.
+      // Reached when the loop stopped on the cancellation check or its read or write was cancelled.
       if (_cancellationTokenSource.IsCancellationRequested) {
         Close();
         DeleteTempFile();

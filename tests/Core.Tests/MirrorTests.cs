@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Garsalix.Net.NCollector.ConfigurationRepository;
 using Garsalix.Net.NCollector.Core.Spider;
 using NCollectorStudio.ProjectSchema.v01;
 using NCollectorStudio.Repository;
@@ -59,6 +60,7 @@ namespace Core.Tests
             WebripperSpider spider = SpiderFactory.CreateSpiderFromProject(project, SpiderRunMode.Start);
             Task run = Task.Run(spider.Start);
             SpinWait.SpinUntil(() => site.Got("/slow/"), 5000);
+            Thread.Sleep(200);
             spider.Abort();
             await run;
             Assert.Equal(ProjectStatus.Aborted, new ProjectStateRepository(project.TargetFolder).Load().Status);
@@ -68,6 +70,27 @@ namespace Core.Tests
 
             Assert.Equal(ProjectStatus.Done, new ProjectStateRepository(project.TargetFolder).Load().Status);
             Assert.Equal("http.127.0.0.1/index.html http.127.0.0.1/slow/1.pdf http.127.0.0.1/slow/2.pdf", T.Files(project));
+        }
+
+        [Fact]
+        public void Another_download_finishing_while_a_page_is_processed_does_not_end_the_run_before_its_links()
+        {
+            // The start page's icon answers late, so the other start address finishes while the page is still processed.
+            using Site site = new Site().Html("/", "<a href='/a.html'>a</a>").Html("/a.html", "").File("/favicon.ico", "image/x-icon", new byte[8]).File("/slow/i.png", "image/png", new byte[8]);
+            site.Delays["/favicon.ico"] = 1500;
+            ProjectSchema project = T.Project(SchemaProjectType.Mirror, site.Root);
+            project.AddUrl(site.Root + "slow/i.png");
+            WebripperConfiguration.Instance.ConcurrentThreads = 20;
+            try
+            {
+                T.Crawl(project);
+            }
+            finally
+            {
+                WebripperConfiguration.Instance.ConcurrentThreads = 1;
+            }
+
+            Assert.Equal("favicon.ico http.127.0.0.1/a.html http.127.0.0.1/index.html http.127.0.0.1/slow/i.png", T.Files(project));
         }
 
         [Fact]

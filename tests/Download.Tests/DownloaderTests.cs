@@ -120,8 +120,10 @@ namespace Download.Tests
             public string Temp => TempFile;
         }
 
-        [Fact]
-        public async Task HttpAbortEndsAbortedWithoutTempFile()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task HttpAbortEndsAbortedWithoutTempFile(bool fromAnotherThreadDuringARead)
         {
             var sent = new TaskCompletionSource();
             using var server = new Server(async (request, stream) =>
@@ -130,7 +132,17 @@ namespace Download.Tests
                 await sent.Task;
             });
             var downloader = new Http();
-            downloader.ChunkDownloaded += (s, e) => downloader.Abort();
+            downloader.ChunkDownloaded += (s, e) =>
+            {
+                if (fromAnotherThreadDuringARead)
+                {
+                    Task.Delay(200).ContinueWith(t => downloader.Abort());
+                }
+                else
+                {
+                    downloader.Abort();
+                }
+            };
             Assert.Null(await Run(downloader, server.Uri, Target, false));
             sent.SetResult();
             Assert.Equal(DownloadStatus.Aborted, downloader.Status);

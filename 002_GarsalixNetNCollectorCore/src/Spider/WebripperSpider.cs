@@ -290,7 +290,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
             // The timer stops, so Elapsed leaves out time spent paused.
             this._pauseSignalled = true;
             this._timer.Stop();
-            foreach (IDownloader downloader in this._downloaders)
+            foreach (IDownloader downloader in this._downloaders.Where(downloader => downloader.CanAbort))
             {
                 downloader.Pause();
             }
@@ -317,7 +317,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
             // The downloaders are aborted first, then the token is cancelled, which ends the Run
             // loop on its next poll.
             this._timer.Stop();
-            foreach (IDownloader downloader in this._downloaders)
+            foreach (IDownloader downloader in this._downloaders.Where(downloader => downloader.CanAbort))
             {
                 downloader.Abort();
             }
@@ -592,14 +592,13 @@ namespace Garsalix.Net.NCollector.Core.Spider
             // Unhook event
             downloader.ChunkDownloaded -= OnChunkDownloaded;
 
-            using (await _downloaderMutex.LockAsync())
-            {
-                this._downloaders.Remove(downloader);
-            }
-
             // It is actually quite bad design, but the spider scom object is used in these events in order to stop spawning new downloaders
             if (this._sessionLinkRepository == null)
             {
+                using (await _downloaderMutex.LockAsync())
+                {
+                    this._downloaders.Remove(downloader);
+                }
                 this._isFinished = true;
                 downloader.Dispose();
                 PluginFactory.Instance.ReleaseDownloader(downloader);
@@ -634,7 +633,8 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     Log.WarningMessage("Download of the file \"{0}\" finished with the status \"{1}\". The link was found in the source document \"{2}\".", downloader.SourceUri.AbsoluteUri, downloader.Status.ToString(), link.SourcePageAddress);
                     link.SessionLink.Status = SessionLinkStatus.Failed;
                     link.SessionLink.StatusText = downloader.StatusText;
-                    this.FailedLinkDownloads++;
+                    Interlocked.Increment(ref this._failedLinkDownloads);
+                    NotifyOfPropertyChange(() => this.FailedLinkDownloads);
                 }
                 // Links handed over to the in-browser downloader are not saved here, because their
                 // queue state is already stored.
@@ -642,6 +642,14 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 {
                     SaveRepositorySessionLink(downloader, link);
                 }
+            }
+
+            // The downloader counts as running until its page has been processed and its links
+            // queued, so another download finishing meanwhile does not end the session. Pause and
+            // Abort pass over it once its download has ended.
+            using (await _downloaderMutex.LockAsync())
+            {
+                this._downloaders.Remove(downloader);
             }
             downloader.Dispose();
 
@@ -867,7 +875,8 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     // file already exist and newest version so no need to download file
                     Log.InfoMessage("Aborting download of the file \"{0}\" because an up to date version of the file already exist.", sessionLink.RequestUri);
                     this.AbortDownloader(downloader);
-                    this.FilesAlreadyInCache++;
+                    Interlocked.Increment(ref this._filesAlreadyInCache);
+                    NotifyOfPropertyChange(() => this.FilesAlreadyInCache);
                     return;
                 }
                 else
@@ -1085,9 +1094,10 @@ namespace Garsalix.Net.NCollector.Core.Spider
             // link.CharSet must be non-null here, because its WebName is read directly.
             sessionLink.EncodingName = link.CharSet.WebName;
             sessionLink.MimeType = link.MimeType;
-            // Only links whose target is still unknown get a local path or the Scanned state.
-            // Other states set earlier, such as Aborted, are kept.
-            if (sessionLink.Status == SessionLinkStatus.InProgress)
+            // Only a successful download whose target is still unknown gets a local path or the
+            // Scanned state. Other states set earlier, such as Aborted, are kept, and a download
+            // stopped by Abort stays InProgress, so Continue queues it again.
+            if (sessionLink.Status == SessionLinkStatus.InProgress && downloader.Status == DownloadStatus.Success)
             {
                 if (downloader.WriteToMemoryStream)
                 {
