@@ -24,6 +24,12 @@ namespace ncconsole
             {
                 return 1;
             }
+            ValidateStatus status = project.Validate();
+            if (status != ValidateStatus.ProjectOK)
+            {
+                Console.WriteLine("Error: The project can't be run: {0}", status);
+                return 1;
+            }
             // Pages and headers name Windows code pages (windows-1252 and others) as their charset.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             MimeHelper.Init(Path.Combine(AppContext.BaseDirectory, "mimetypes.txt"));

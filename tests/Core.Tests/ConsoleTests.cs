@@ -12,9 +12,11 @@ namespace Core.Tests
         [InlineData("-load a.project -v", 1, "Option -load cannot be used in combination with any other options")]
         [InlineData("", 1, "Error: Please specify the -load")]
         [InlineData("-load /nonexistent/a.project", 1, "")]
+        [InlineData("-load empty.project", 1, "Error: The project can't be run: URLNotSpecified")]
         [InlineData("/?", 0, "Usage: ncconsole -load <project file>")]
         public void Console_errors_and_usage_give_their_exit_code(string args, int exitCode, string output)
         {
+            new ProjectSchema { Name = "empty", ProjectType = SchemaProjectType.Mirror }.Save(Path.GetFullPath("empty.project"));
             TextWriter console = Console.Out;
             var writer = new StringWriter();
             Console.SetOut(writer);
