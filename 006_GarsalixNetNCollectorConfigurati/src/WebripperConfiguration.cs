@@ -45,9 +45,9 @@ namespace Garsalix.Net.NCollector.ConfigurationRepository
 
         private WebripperConfiguration()
         {
-            // A trailing separator is appended so that callers can concatenate a file name
-            // directly.
-            _applicationPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + Path.DirectorySeparatorChar;
+            // The program's own folder, also when started as "dotnet ncconsole.dll". It ends with a
+            // separator so that callers can concatenate a file name directly.
+            _applicationPath = AppContext.BaseDirectory;
         }
 
         public string ApplicationPath

@@ -17,7 +17,7 @@ namespace Core.Tests
             + "<validationrules><v value='img'/><v {3} value='jpg$'/></validationrules></searchprovider>";
 
         [Theory]
-        [InlineData("local", "a.jpg b.jpg")]
+        [InlineData("mine", "a.jpg b.jpg")]
         [InlineData("badlevel", "own.jpg")]
         [InlineData("nonumber", "own.jpg")]
         [InlineData("unknown", "own.jpg")]
@@ -32,7 +32,7 @@ namespace Core.Tests
             }
             ProjectSchema project = T.Project(SchemaProjectType.Search, site.Root + "own.html").ToFlatFolderStructure();
             string folder = Directory.CreateDirectory(project.TargetFolder + "nsp").FullName;
-            File.WriteAllText(Path.Combine(folder, "local.nsp"), string.Format(Provider, "local", "minsize='0'", site.Root, ""));
+            File.WriteAllText(Path.Combine(folder, "mine.nsp"), string.Format(Provider, "mine", "minsize='0'", site.Root, ""));
             File.WriteAllText(Path.Combine(folder, "badlevel.nsp"), string.Format(Provider, "badlevel", "minsize='0'", site.Root, "level='x'"));
             File.WriteAllText(Path.Combine(folder, "nonumber.nsp"), string.Format(Provider, "nonumber", "", site.Root, ""));
             WebripperConfiguration.Instance.ProvidersFolder = folder;
@@ -56,9 +56,23 @@ namespace Core.Tests
             }
 
             Assert.Equal(expected, T.Files(project));
-            Assert.Equal(providerName == "local", site.Requests.Any(r => r.Contains("User-Agent: SearchAgent")));
+            Assert.Equal(providerName == "mine", site.Requests.Any(r => r.Contains("User-Agent: SearchAgent")));
             Assert.Contains("badlevel.nsp", log.ToString());
             Assert.Contains("nonumber.nsp", log.ToString());
+        }
+
+        [Fact]
+        public void Search_project_naming_the_shipped_provider_reads_it_from_the_program_folder()
+        {
+            using Site proxy = new Site().Html("/results.html?q=red+car&safe=off", "<div id='results'><a href='/go?to=/img/a.html'>a</a></div>").Html("/img/a.html", "<img src='a.jpg'>")
+                .File("/img/a.jpg", "image/jpeg", new byte[10]);
+            ProjectSchema project = T.Project(SchemaProjectType.Search, "http://site.test/").ToFlatFolderStructure();
+            project.ProviderName = "local";
+            project.AddParameter("[SEARCHQUERY]", "red car");
+
+            T.ThroughProxy(proxy, () => T.Crawl(project));
+
+            Assert.Equal("a.jpg", T.Files(project));
         }
 
         [Theory]
