@@ -73,6 +73,36 @@ namespace Core.Tests
         }
 
         [Fact]
+        public async Task Resume_and_abort_while_downloads_come_and_go_end_aborted()
+        {
+            using Site site = new Site().Html("/", string.Concat(Enumerable.Range(0, 60).Select(i => "<a href='/slow/" + i + ".pdf'>x</a>")));
+            for (int i = 0; i < 60; i++)
+            {
+                site.File("/slow/" + i + ".pdf", "application/pdf", new byte[10]);
+            }
+            ProjectSchema project = T.Project(SchemaProjectType.Downloader, site.Root);
+            WebripperConfiguration.Instance.ConcurrentThreads = 20;
+            try
+            {
+                WebripperSpider spider = SpiderFactory.CreateSpiderFromProject(project, SpiderRunMode.Start);
+                Task run = Task.Run(spider.Start);
+                // Each Resume goes over the downloaders while the first 20 end and the next 20 start;
+                // the abort comes while those wait for their bodies.
+                while (site.Requests.Count < 41 && !run.IsCompleted)
+                {
+                    spider.Resume();
+                }
+                spider.Abort();
+                await run;
+            }
+            finally
+            {
+                WebripperConfiguration.Instance.ConcurrentThreads = 1;
+            }
+            Assert.Equal(ProjectStatus.Aborted, new ProjectStateRepository(project.TargetFolder).Load().Status);
+        }
+
+        [Fact]
         public void Another_download_finishing_while_a_page_is_processed_does_not_end_the_run_before_its_links()
         {
             // The start page's icon answers late, so the other start address finishes while the page is still processed.
@@ -91,6 +121,21 @@ namespace Core.Tests
             }
 
             Assert.Equal("favicon.ico http.127.0.0.1/a.html http.127.0.0.1/index.html http.127.0.0.1/slow/i.png", T.Files(project));
+        }
+
+        [Fact]
+        public void Icon_that_the_start_page_names_is_fetched_instead_of_the_default()
+        {
+            using Site site = new Site().Html("/fav/", "<link rel='icon' href='img/site-icon.png'><a href='a.html'>a</a>").Html("/fav/a.html", "")
+                .File("/fav/img/site-icon.png", "image/png", new byte[8]);
+            ProjectSchema project = T.Project(SchemaProjectType.Mirror, site.Root + "fav/");
+
+            WebripperSpider spider = T.Crawl(project);
+
+            Assert.False(site.Got("/favicon.ico"));
+            Assert.EndsWith("http.127.0.0.1/fav/img/site-icon.png", project.FavoriteIcon.Replace('\\', '/'));
+            Assert.Equal(project.FavoriteIcon, spider.FavouriteIcon);
+            Assert.Contains("http.127.0.0.1/fav/img/site-icon.png", T.Files(project));
         }
 
         [Fact]

@@ -290,9 +290,12 @@ namespace Garsalix.Net.NCollector.Core.Spider
             // The timer stops, so Elapsed leaves out time spent paused.
             this._pauseSignalled = true;
             this._timer.Stop();
-            foreach (IDownloader downloader in this._downloaders.Where(downloader => downloader.CanAbort))
+            using (_downloaderMutex.Lock())
             {
-                downloader.Pause();
+                foreach (IDownloader downloader in this._downloaders.Where(downloader => downloader.CanAbort))
+                {
+                    downloader.Pause();
+                }
             }
         }
 
@@ -303,9 +306,12 @@ namespace Garsalix.Net.NCollector.Core.Spider
         {
             this._pauseSignalled = false;
             this._timer.Start();
-            foreach (IDownloader downloader in this._downloaders)
+            using (_downloaderMutex.Lock())
             {
-                downloader.Resume();
+                foreach (IDownloader downloader in this._downloaders)
+                {
+                    downloader.Resume();
+                }
             }
         }
 
@@ -317,9 +323,12 @@ namespace Garsalix.Net.NCollector.Core.Spider
             // The downloaders are aborted first, then the token is cancelled, which ends the Run
             // loop on its next poll.
             this._timer.Stop();
-            foreach (IDownloader downloader in this._downloaders.Where(downloader => downloader.CanAbort))
+            using (_downloaderMutex.Lock())
             {
-                downloader.Abort();
+                foreach (IDownloader downloader in this._downloaders.Where(downloader => downloader.CanAbort))
+                {
+                    downloader.Abort();
+                }
             }
             this._cancellationTokenSource.Cancel();
         }
@@ -1059,6 +1068,12 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     if (link.IsFirstLevel)
                     {
                         link.FavIconUrl = ((IHtmlContentParser)parser).GetFavIconUrl();
+                        // The favicon lookup reads the icon from FirstLink, a separate object from
+                        // the start link loaded here.
+                        if (link.SessionLink.RequestUri == this._linkQueue.FirstLink?.RequestUri)
+                        {
+                            this._linkQueue.FirstLink.FavIconUrl = link.FavIconUrl;
+                        }
                         await this.FetchFavouriteIcon();
                     }
 
