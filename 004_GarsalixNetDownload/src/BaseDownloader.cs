@@ -202,12 +202,12 @@ namespace Garsalix.Net.Download {
         _outStream.Close();
         _outStream.Dispose();
       }
-      _cancellationTokenSource?.Dispose();
     }
 
     protected virtual void Dispose(bool disposing) {
       if (disposing) {
         Close();
+        _cancellationTokenSource?.Dispose();
       }
     }
 

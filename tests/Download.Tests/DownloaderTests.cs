@@ -150,6 +150,15 @@ namespace Download.Tests
             Assert.False(File.Exists(Target));
         }
 
+        [Fact]
+        public async Task HttpAbortAfterASuccessfulDownloadDoesNotThrow()
+        {
+            using var server = new Server(Server.Response("200 OK", "", "done"));
+            var downloader = new HttpDownloader();
+            Assert.NotNull(await Run(downloader, server.Uri, Target, false));
+            downloader.Abort();
+        }
+
         [Theory]
         [InlineData("a.bin", DownloadStatus.Success)]
         [InlineData("none.bin", DownloadStatus.Failed)]
