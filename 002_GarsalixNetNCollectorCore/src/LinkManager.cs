@@ -236,11 +236,9 @@ namespace Garsalix.Net.NCollector.Core
                 _repository.CommitWriter();
 
 
-                // Can still return null if other threads drain the batch between the enqueue and
-                // this dequeue, because fast-path dequeues take no lock.
-                _queue.TryDequeue(out returnLink);
-
-                return returnLink;
+                // Other threads can drain the batch between the enqueue and this dequeue, because
+                // fast-path dequeues take no lock; then the next batch is tried.
+                return _queue.TryDequeue(out returnLink) ? returnLink : NextLink();
             }
 
         }

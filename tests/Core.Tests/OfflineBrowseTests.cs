@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Garsalix.Net.NCollector.Core.LinkTranslator;
+using NCollectorStudio.Repository.Core;
 using NCollectorStudio.ProjectSchema.v01;
 using Xunit;
 
@@ -95,6 +97,30 @@ namespace Core.Tests
             Assert.Equal(Swf("a.html"), File.ReadAllBytes(Path.Combine(project.TargetFolder, "http.127.0.0.1", "m.swf")));
         }
 
+        /// <summary>
+        /// A document that can't be read comes first; a page whose base names a document links to
+        /// a page in that document's folder.
+        /// </summary>
+        [Theory]
+        [InlineData(true, "<head></head><a href='d/e.html'>e</a>")]
+        [InlineData(false, "<head><base href='http://site.test/d/x.html'></head><a href='e.html'>e</a>")]
+        public void Pages_are_translated_against_their_base_past_a_broken_one_and_only_when_html_translation_is_set(bool translateHtml, string expected)
+        {
+            string folder = T.Project(SchemaProjectType.OfflineBrowser, "http://site.test/").TargetFolder;
+            SessionLink Saved(string path, string text, string encoding = null)
+            {
+                string file = Path.Combine(folder, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, text);
+                return new SessionLink("http://site.test/" + path, 1) { Status = SessionLinkStatus.Success, MimeType = "text/html", Fresh = true, LocalFullPath = file, EncodingName = encoding, ResponseUri = new Uri("http://site.test/" + path) };
+            }
+            var links = new[] { Saved("broken.html", "", "no-such-charset"), Saved("index.html", "<head><base href='http://site.test/d/x.html'></head><a href='e.html'>e</a>"), Saved("d/e.html", "") };
+
+            new LinkTranslationWorker { TranslateHtml = translateHtml }.TranslateLinks(links);
+
+            Assert.Equal(expected, File.ReadAllText(links[1].LocalFullPath));
+        }
+
         [Fact]
         public void Remove_frames_and_javascript_take_them_out_and_keep_noscript_content()
         {
@@ -111,7 +137,7 @@ namespace Core.Tests
             using Site site = new Site();
             Page(site, "/", "<a href='/v.php'>v</a>");
             Page(site, "/v.php", "<a href='/'>h</a>", "text/html\r\nContent-Disposition: inline; filename=v.php");
-            ProjectSchema project = T.Project(SchemaProjectType.OfflineBrowser, site.Root);
+            ProjectSchema project = T.Project(SchemaProjectType.OfflineBrowser, site.Root).TranslatingHtml();
 
             T.Crawl(project);
 

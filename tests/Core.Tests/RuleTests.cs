@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Garsalix.Net.NCollector.Core;
 using Garsalix.Net.NCollector.Core.RulesEngine;
 using Garsalix.Net.NCollector.Core.Spider;
@@ -117,6 +118,17 @@ namespace Core.Tests
             T.Crawl(project);
 
             Assert.Equal("http.127.0.0.1/index.html http.127.0.0.1/t/a.html", T.Files(project));
+        }
+
+        [Fact]
+        public void A_link_transformer_that_is_no_regular_expression_ends_the_run_with_its_error()
+        {
+            using Site site = new Site().Html("/", "<a href='/a.html'>a</a>");
+            ProjectSchema project = T.Project(SchemaProjectType.Mirror, site.Root);
+            project.LinkTransformers = new() { new LinkTransformer("[", "1") };
+            WebripperSpider spider = SpiderFactory.CreateSpiderFromProject(project, SpiderRunMode.Start);
+
+            Assert.ThrowsAny<ArgumentException>(() => Task.Run(spider.Start).WaitAsync(TimeSpan.FromSeconds(20)).GetAwaiter().GetResult());
         }
 
         [Theory]

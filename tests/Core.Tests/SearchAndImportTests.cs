@@ -119,7 +119,9 @@ namespace Core.Tests
             "Search | local | [SEARCHQUERY]=red car |  | - | x-x |  | : |  | ")]
         public void Legacy_projects_of_each_type_convert_with_their_settings(string type, string body, string expected)
         {
-            Assert.Equal(expected, Summary(new VersionTwoSchemaImporter().Parse(Legacy(type, body))));
+            ProjectSchema converted = new VersionTwoSchemaImporter().Parse(Legacy(type, body));
+            Assert.Equal(expected, Summary(converted));
+            Assert.Equal(type == "OfflineBrowseProject", converted.TranslatorOptions.Html.Translate);
         }
 
         [Fact]

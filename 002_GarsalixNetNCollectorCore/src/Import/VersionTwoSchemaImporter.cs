@@ -32,12 +32,22 @@ namespace Garsalix.Net.NCollector.Core.Import
                 {
 
                     System.IO.File.Move(wrpFullPath, newFileName);
-                    result.Save(wrpFullPath);
+                    try
+                    {
+                        result.Save(wrpFullPath);
+                    }
+                    catch
+                    {
+                        // The original goes back in place of a project that could not be saved.
+                        System.IO.File.Move(newFileName, wrpFullPath, true);
+                        throw;
+                    }
                 }
             }
             catch (Exception exc)
             {
                 Log.ErrorMessage(string.Format("An error occurred trying to convert legacy project from location \"{0}\"", wrpFullPath), exc);
+                result = null;
             }
             return result;
         }
@@ -213,6 +223,9 @@ namespace Garsalix.Net.NCollector.Core.Import
             else if (wripperProjectLegacy is OfflineBrowseProject)
             {
                 schema.ProjectType = SchemaProjectType.OfflineBrowser;
+                // The legacy format has no switch for it: an offline-browse project translates
+                // its pages, with the frame and script options set above.
+                schema.TranslatorOptions.Html.Translate = true;
             }
             else if (wripperProjectLegacy is MirrorProject)
             {

@@ -97,7 +97,12 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
                 url[0] != '/' &&
                 Uri.IsWellFormedUriString(url, UriKind.Relative))
             {
-                return baseUri + url;
+                // Resolved as a browser does: a base naming a document, or without a trailing
+                // slash, stands for its folder. A relative base keeps its folder part, and the
+                // result is resolved against the page's own address later.
+                Uri absoluteBase;
+                Uri.TryCreate(baseUri, UriKind.Absolute, out absoluteBase);
+                return UrlUtil.ValidateValidAbsoluteUri(absoluteBase) ? new Uri(absoluteBase, url).AbsoluteUri : baseUri.Substring(0, baseUri.LastIndexOf('/') + 1) + url;
             }
             return url;
         }

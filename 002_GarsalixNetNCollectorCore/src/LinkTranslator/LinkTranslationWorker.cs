@@ -144,7 +144,16 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             TotalItems = actions.Count;
             foreach (var action in actions)
             {
-                action.Invoke();
+                // A document that can't be translated is logged and left as it is; the rest are
+                // still translated.
+                try
+                {
+                    action.Invoke();
+                }
+                catch (Exception x)
+                {
+                    Log.ErrorMessage("An error occurred while translating a document, so it is left untranslated.", x);
+                }
             }
         }
 
@@ -168,7 +177,7 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
                         {
                             var htmlTranslator = translator as IHtmlContentTranslator;
                             // HTML options are copied only when HTML translation is on; otherwise
-                            // the translator keeps its own defaults.
+                            // no HTML document is queued.
                             if (htmlTranslator != null && TranslateHtml)
                             {
                                 htmlTranslator.TranslateCss = TranslateCss;
@@ -210,6 +219,11 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             }
 
             if (!TranslateRss && MimeHelper.GetInstance().IsRssMimetype(link.MimeType))
+            {
+                isTranslatable = false;
+            }
+
+            if (!TranslateHtml && MimeHelper.GetInstance().IsHtmlMimetype(link.MimeType))
             {
                 isTranslatable = false;
             }

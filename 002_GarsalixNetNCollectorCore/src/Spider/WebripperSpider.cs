@@ -382,7 +382,9 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     await SpawnNewDownloader(sessionLink);
                 }, new ExecutionDataflowBlockOptions
                 {
-                    MaxDegreeOfParallelism = this._concurrentThreads
+                    MaxDegreeOfParallelism = this._concurrentThreads,
+                    // After Abort, the links posted but not yet started are dropped.
+                    CancellationToken = this._cancellationTokenSource.Token
                 });
 
                 // The start links must be queued before the loop, or the first pass would find
@@ -405,10 +407,19 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     }
 
                     await Task.Delay(200);
-                } while (!this._isFinished && !this._cancellationTokenSource.IsCancellationRequested);
+                } while (!this._isFinished && !this._cancellationTokenSource.IsCancellationRequested && !this._actionBlock.Completion.IsFaulted);
 
                 // We are finished, either we completed the download successfully or the download process was cancelled by calling Abort()
                 this._actionBlock.Complete();
+                // Handlers still running save their links, so the repository stays open until they
+                // end. An exception that ended a handler, and so the block, is thrown here.
+                try
+                {
+                    await this._actionBlock.Completion;
+                }
+                catch (OperationCanceledException) when (this._cancellationTokenSource.IsCancellationRequested)
+                {
+                }
                 
                 if (this._cancellationTokenSource.IsCancellationRequested)
                 {
@@ -429,8 +440,6 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 }
 
                 await PostProcessSession();
-
-                Garsalix.Utils.Log.StopSpiderLogging();
             }
             catch (Exception e)
             {
@@ -447,6 +456,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     this._sessionLinkRepository.Dispose();
                     this._sessionLinkRepository = null;
                 }
+                Garsalix.Utils.Log.StopSpiderLogging();
             }
         }
 
@@ -545,6 +555,11 @@ namespace Garsalix.Net.NCollector.Core.Spider
             if (downloader == null)
             {
                 Log.InfoMessage(string.Format("No plugin found for downloading {0} using protocol {1}", link.RequestUri.AbsoluteUri, scheme));
+                // It may have been the last link, so the end of session is checked here too.
+                if (this._downloaders.Count == 0 && this._actionBlock.InputCount == 0 && !this._linkQueue.HasMoreLinks())
+                {
+                    this._isFinished = true;
+                }
                 return;
             }
 
@@ -1427,9 +1442,8 @@ namespace Garsalix.Net.NCollector.Core.Spider
 
         private void AbortDownloader(IDownloader downloader, bool markLinkAsAborted, bool markLinkAsPreview, string statusText)
         {
-            // Bytes read before the abort still count towards the total traffic.
-            this._totalBytesDownloaded += downloader.ReadBytes;
-
+            // Bytes read before the abort already count towards the total traffic, chunk by
+            // chunk in OnChunkDownloaded.
             WebripperLink link = (WebripperLink) downloader.Tag;
             if (markLinkAsAborted)
             {
@@ -1524,9 +1538,14 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 downloader.Proxy = this._proxy;
                 downloader.Credential = this._credentialCache;
 
-                await downloader.Start();
-
-                this.FavIconFetched(downloader);
+                try
+                {
+                    await downloader.Start();
+                }
+                finally
+                {
+                    this.FavIconFetched(downloader);
+                }
             }
             else
             {
@@ -1547,6 +1566,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 this.CurrentConfiguration.FavoriteIcon = downloader.DestinationFileName;
             }
             downloader.Dispose();
+            PluginFactory.Instance.ReleaseDownloader(downloader);
         }
 
         #endregion
