@@ -89,6 +89,11 @@ namespace Garsalix.Net.Download {
 
           OnChunkDownloaded(EventArgs.Empty);
         }
+        // A stream that ends before the announced length is a broken transfer: it fails below
+        // instead of leaving a file padded to the announced size.
+        if (TotalBytes > 0 && ReadBytes < TotalBytes && !_cancellationTokenSource.IsCancellationRequested) {
+          throw new IOException($"The connection closed after {ReadBytes} of {TotalBytes} bytes.");
+        }
         // Reset the position of the output stream to zero
         if (_outStream != null && WriteToMemoryStream) {
           // Rewound so the caller reads the memory stream from the start.

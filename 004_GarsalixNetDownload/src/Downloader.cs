@@ -130,7 +130,8 @@ namespace Garsalix.Net.Download {
         if (TotalBytes == -1 || ReadBytes == 0) {
           return 0;
         }
-        return (byte)(ReadBytes * 100 / TotalBytes);
+        // Capped at 100, since more bytes than announced can arrive, as with a compressed response.
+        return (byte)Math.Min(100, ReadBytes * 100 / TotalBytes);
       }
     }
 

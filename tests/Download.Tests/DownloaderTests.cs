@@ -193,6 +193,47 @@ namespace Download.Tests
             }
         }
 
+        [Fact]
+        public async Task FtpFailsWhenTheTransferEndsBeforeTheAnnouncedLength()
+        {
+            var control = new TcpListener(IPAddress.Loopback, 0);
+            var data = new TcpListener(IPAddress.Loopback, 0);
+            control.Start();
+            data.Start();
+            var dataPort = ((IPEndPoint)data.LocalEndpoint).Port;
+            _ = Task.Run(async () =>
+            {
+                using var client = await control.AcceptTcpClientAsync();
+                var reader = new StreamReader(client.GetStream());
+                var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                await writer.WriteLineAsync("220 ready");
+                for (string line; (line = await reader.ReadLineAsync()) != null;)
+                {
+                    if (line.StartsWith("PASV"))
+                    {
+                        await writer.WriteLineAsync($"227 Entering Passive Mode (127,0,0,1,{dataPort / 256},{dataPort % 256})");
+                    }
+                    else if (line.StartsWith("RETR"))
+                    {
+                        await writer.WriteLineAsync("150 Opening data connection (100 bytes).");
+                        using (var transfer = await data.AcceptTcpClientAsync())
+                        {
+                            await transfer.GetStream().WriteAsync(Encoding.ASCII.GetBytes("0123456789"));
+                        }
+                        await writer.WriteLineAsync("226 Transfer complete");
+                    }
+                    else
+                    {
+                        await writer.WriteLineAsync(line.StartsWith("USER") ? "331 password" : line.StartsWith("PASS") ? "230 in" : line.StartsWith("PWD") ? "257 \"/\"" : line.StartsWith("QUIT") ? "221 bye" : "200 ok");
+                    }
+                }
+            });
+            var downloader = new FtpDownloader();
+            Assert.Null(await Run(downloader, new Uri($"ftp://127.0.0.1:{((IPEndPoint)control.LocalEndpoint).Port}/a.bin"), Target, false));
+            Assert.Equal(DownloadStatus.Failed, downloader.Status);
+            Assert.False(File.Exists(Target));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -215,6 +256,13 @@ namespace Download.Tests
             var downloader = new InBrowserDownloader();
             Assert.Null(await Run(downloader, new Uri($"http://127.0.0.1:{Server.FreePort()}/"), Target, true));
             Assert.Equal(DownloadStatus.Failed, downloader.Status);
+        }
+
+        [Fact]
+        public async Task InBrowserHandsOnAnErrorSavingThePage()
+        {
+            using var server = new Server(Server.Response("200 OK", "Content-Type: text/html\r\n", "<html></html>"));
+            await Assert.ThrowsAsync<ArgumentNullException>(() => Run(new InBrowserDownloader(), server.Uri, null, false).WaitAsync(TimeSpan.FromSeconds(20)));
         }
     }
 }

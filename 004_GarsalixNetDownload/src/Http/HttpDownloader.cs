@@ -80,7 +80,7 @@ namespace Garsalix.Net.Download.Http {
                 // Only a part starting with "filename=" matches, so "filename*=" is ignored. If
                 // several parts match, the last one wins.
                 if (currentSlice.IndexOf("filename=", StringComparison.OrdinalIgnoreCase) == 0) {
-                  ServerFileName = currentSlice.Replace("filename=", "").Trim('"');
+                  ServerFileName = currentSlice.Substring("filename=".Length).Trim('"');
                 }
               }
             }

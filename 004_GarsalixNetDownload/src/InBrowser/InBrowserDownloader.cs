@@ -100,7 +100,8 @@ namespace Garsalix.Net.Download.InBrowser {
               Log.InfoMessage("Setting task result false");
               tcs.SetResult(false);
             } else {
-              throw;
+              // Any other exception is handed to the caller awaiting Start.
+              tcs.SetException(exc);
             }
           }
         }
