@@ -55,13 +55,24 @@ namespace Garsalix.NAppUpdate
 
         public override TaskExecutionStatus Execute(bool coldRun)
         {
+            // Prepare left nothing to install.
+            if (string.IsNullOrEmpty(LocalPath))
+                return TaskExecutionStatus.Successful;
+
             if(!coldRun)
                 return TaskExecutionStatus.RequiresPrivilegedAppRestart;
 
-            var p = Process.Start("msiexec.exe", "/package \"" + _installerDownloadPath + "\" /quiet /norestart");
-
-            if (p != null && p.WaitForExit(60000))
-                return TaskExecutionStatus.Successful;
+            using (var p = Process.Start("msiexec.exe", "/package \"" + _installerDownloadPath + "\" /quiet /norestart"))
+            {
+                // The install takes as long as it takes; 0 is success and 3010 success with a
+                // restart still to come, which /norestart leaves to the user.
+                if (p != null)
+                {
+                    p.WaitForExit();
+                    if (p.ExitCode == 0 || p.ExitCode == 3010)
+                        return TaskExecutionStatus.Successful;
+                }
+            }
 
             return TaskExecutionStatus.Failed;
         }

@@ -68,5 +68,16 @@ namespace Download.Tests
             Assert.Equal(TaskExecutionStatus.Successful, task.Execute(true));
             Assert.Equal($"/package {_temp}/setup.msi /quiet /norestart\n", File.ReadAllText(log));
         }
+
+        [Fact]
+        public void ExecuteFailsWhenMsiexecExitsWithAnError()
+        {
+            var msiexec = Path.Combine(_source, "msiexec.exe");
+            File.WriteAllText(msiexec, "#!/bin/sh\nexit 1603\n");
+            File.SetUnixFileMode(msiexec, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", _source + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+            Assert.Equal(TaskExecutionStatus.Failed, Prepare("setup.msi", null).Execute(true));
+        }
     }
 }
