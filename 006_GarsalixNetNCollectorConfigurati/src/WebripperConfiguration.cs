@@ -93,9 +93,10 @@ namespace Garsalix.Net.NCollector.ConfigurationRepository
                     }
                     catch
                     {
-                        // After a failed create, the default path is returned without checking or
-                        // creating it, so it may not exist.
+                        // After a failed create, the default folder is used, and created when
+                        // missing.
                         _downloadsFolder = _defaultDownloadsFolder;
+                        Directory.CreateDirectory(_downloadsFolder);
                     }
                 }
 
