@@ -12,19 +12,19 @@ namespace Garsalix.Net.NCollector.Converters.NeoDownloader {
     /// </summary>
     public class NeoDownloaderConverter {
         public ProjectSchema Convert(string configuration) {
-            ProjectSchema p = new ProjectSchema();
+            ProjectSchema project = new ProjectSchema();
             // Default depth of 1 applies unless a ScanDepth entry that parses as an int replaces
             // it.
-            p.LevelLimit = 1;
+            project.LevelLimit = 1;
             foreach (string extension in WebripperConfiguration.Instance.PhotoExtensions) {
-                p.DownloaderOptions.AddExtension(extension);
+                project.DownloaderOptions.AddExtension(extension);
             }
-            p.DownloaderOptions.FlatFolderStructure = true;
+            project.DownloaderOptions.FlatFolderStructure = true;
             // Photo extensions are still fetched past the level limit, so a shallow crawl can
             // collect images linked from the last scanned page.
-            p.DownloaderOptions.IgnoreLevelLimitForMatchingExtensions = true;
+            project.DownloaderOptions.IgnoreLevelLimitForMatchingExtensions = true;
 
-            p.KeywordFilters = new List<KeywordFilter>();
+            project.KeywordFilters = new List<KeywordFilter>();
             using (StringReader stringReader = new StringReader(configuration)) {
                 string section = "";
                 int? minWidth = null;
@@ -47,28 +47,28 @@ namespace Garsalix.Net.NCollector.Converters.NeoDownloader {
                                 string value = entry[1];
                                 if (section == "General") {
                                     if (key == "Title") {
-                                        p.Name = Uri.UnescapeDataString(value);
+                                        project.Name = Uri.UnescapeDataString(value);
                                     }
                                 } else if (section == "StartingAddresses") {
                                     if (key.StartsWith("URL")) {
-                                        string v = Uri.UnescapeDataString(value);
+                                        string url = Uri.UnescapeDataString(value);
                                         // Braces are rewritten as square brackets before the
                                         // address is added and used to derive its domain
                                         // restriction.
-                                        v = v.Replace('{', '[').Replace('}', ']');
-                                        p.AddUrl(v);
-                                        string restrictionFormat = UrlUtil.GetRestrictionFormatFromUrl(v);
+                                        url = url.Replace('{', '[').Replace('}', ']');
+                                        project.AddUrl(url);
+                                        string restrictionFormat = UrlUtil.GetRestrictionFormatFromUrl(url);
                                         // An address yielding no restriction format is still
                                         // added, just without a domain limit.
                                         if (!string.IsNullOrEmpty(restrictionFormat)) {
-                                            p.AddDomainRestriction(new DomainRestriction(restrictionFormat));
+                                            project.AddDomainRestriction(new DomainRestriction(restrictionFormat));
                                         }
                                     }
                                 } else if (section == "ScanSettings") {
                                     if (key.Equals("ScanDepth")) {
-                                        int intValue = 0;
-                                        if (int.TryParse(value, out intValue)) {
-                                            p.LevelLimit = intValue;
+                                        int scanDepth = 0;
+                                        if (int.TryParse(value, out scanDepth)) {
+                                            project.LevelLimit = scanDepth;
                                         }
                                     }
                                 } else if (section == "UrlFilters") {
@@ -78,18 +78,18 @@ namespace Garsalix.Net.NCollector.Converters.NeoDownloader {
                                     if (key.Equals("ExcludeFiltersCount")) {
                                     } else if (key.Equals("RestrictiveFiltersCount")) {
                                     } else if (key.StartsWith("ExcludeFilter")) {
-                                        string v = Uri.UnescapeDataString(value);
-                                        p.KeywordFilters.Add(new KeywordFilter() {
-                                            Keyword = v,
+                                        string keyword = Uri.UnescapeDataString(value);
+                                        project.KeywordFilters.Add(new KeywordFilter() {
+                                            Keyword = keyword,
                                             IncludeExclude = IncludeExclude.Exclude,
                                             FilterMode = UrlMode.All,
                                             UrlFragment = UrlFragment.Complete
                                         });
                                     } else if (key.Equals("RestrictiveFilters")) {
                                     } else if (key.StartsWith("RestrictiveFilter")) {
-                                        string v = Uri.UnescapeDataString(value);
-                                        p.KeywordFilters.Add(new KeywordFilter() {
-                                            Keyword = v,
+                                        string keyword = Uri.UnescapeDataString(value);
+                                        project.KeywordFilters.Add(new KeywordFilter() {
+                                            Keyword = keyword,
                                             IncludeExclude = IncludeExclude.Include,
                                             FilterMode = UrlMode.All,
                                             UrlFragment = UrlFragment.Complete
@@ -129,10 +129,10 @@ namespace Garsalix.Net.NCollector.Converters.NeoDownloader {
                 }
                 // Applied after the loop so entries can appear in any order within the file; unset
                 // limits are passed as null, and the maximum dimensions are always left null.
-                p.SetSizeRestriction(minSize, maxSize);
-                p.SetImageDimensionRestriction(minWidth, minHeight, null, null);
+                project.SetSizeRestriction(minSize, maxSize);
+                project.SetImageDimensionRestriction(minWidth, minHeight, null, null);
             }
-            return p;
+            return project;
         }
     }
 }
