@@ -102,24 +102,24 @@ namespace Garsalix.Net.NCollector.Converters.NeoDownloader {
                                         // or negative values leave the limit unset.
                                         long size = System.Convert.ToInt64(value);
                                         if (size > 0) {
-                                            minSize = System.Convert.ToInt64(value);
+                                            minSize = size;
                                         }
                                     } else if (key == "MaxSize") {
                                         long size = System.Convert.ToInt64(value);
                                         if (size > 0) {
-                                            maxSize = System.Convert.ToInt64(value);
+                                            maxSize = size;
                                         }
                                     } else if (key == "MinWidth") {
                                         // Same rule as the sizes: only positive widths and heights
                                         // set a limit, and unparsable text throws.
                                         int width = System.Convert.ToInt32(value);
                                         if (width > 0) {
-                                            minWidth = System.Convert.ToInt32(value);
+                                            minWidth = width;
                                         }
                                     } else if (key == "MinHeight") {
                                         int height = System.Convert.ToInt32(value);
                                         if (height > 0) {
-                                            minHeight = System.Convert.ToInt32(value);
+                                            minHeight = height;
                                         }
                                     }
                                 }
