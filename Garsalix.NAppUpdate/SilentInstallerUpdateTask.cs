@@ -29,12 +29,11 @@ namespace Garsalix.NAppUpdate
             }
             
             // our file should be restarted after an update
-            var executingAssembly = GetType().Assembly;
-            var fileInfo = new FileInfo(executingAssembly.Location);
+            var fileInfo = new FileInfo(GetType().Assembly.Location);
             UpdateManager.Instance.Config.DependenciesForColdUpdate = new System.Collections.Generic.List<string> { fileInfo.Name };
 
             string remoteName;
-            if (UpdateTo != null && !string.IsNullOrEmpty(UpdateTo))
+            if (!string.IsNullOrEmpty(UpdateTo))
                 remoteName = UpdateTo;
             else
                 remoteName = LocalPath;
