@@ -61,14 +61,14 @@ namespace Garsalix.NAppUpdate
             if(!coldRun)
                 return TaskExecutionStatus.RequiresPrivilegedAppRestart;
 
-            using (var p = Process.Start("msiexec.exe", "/package \"" + _installerDownloadPath + "\" /quiet /norestart"))
+            using (var process = Process.Start("msiexec.exe", "/package \"" + _installerDownloadPath + "\" /quiet /norestart"))
             {
                 // The install takes as long as it takes; 0 is success and 3010 success with a
                 // restart still to come, which /norestart leaves to the user.
-                if (p != null)
+                if (process != null)
                 {
-                    p.WaitForExit();
-                    if (p.ExitCode == 0 || p.ExitCode == 3010)
+                    process.WaitForExit();
+                    if (process.ExitCode == 0 || process.ExitCode == 3010)
                         return TaskExecutionStatus.Successful;
                 }
             }
