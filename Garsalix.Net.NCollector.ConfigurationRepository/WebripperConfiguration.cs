@@ -435,7 +435,7 @@ namespace Garsalix.Net.NCollector.ConfigurationRepository
             // Stored entries are merged newest first after the new ones, and the total stays
             // capped at 10. With 3 new URLs and 12 stored, the result is the 3 new ones followed
             // by the 7 most recent stored URLs not already among them.
-            foreach (var recentUrl in RecentUrls.OrderByDescending(o => o.LastUsage))
+            foreach (var recentUrl in RecentUrls.OrderByDescending(stored => stored.LastUsage))
             {
                 if (i == 10)
                 {
@@ -443,7 +443,7 @@ namespace Garsalix.Net.NCollector.ConfigurationRepository
                 }
                 // URLs are matched ignoring case, so a stored entry that differs only in case from
                 // a new one is dropped. Duplicates inside newUrls itself are kept as given.
-                if (newRecentUrls.Find(p => p.Url.Equals(recentUrl.Url, StringComparison.OrdinalIgnoreCase)) != null) continue;
+                if (newRecentUrls.Find(added => added.Url.Equals(recentUrl.Url, StringComparison.OrdinalIgnoreCase)) != null) continue;
 
                 newRecentUrls.Add(recentUrl);
                 i++;
@@ -467,7 +467,7 @@ namespace Garsalix.Net.NCollector.ConfigurationRepository
                 i++;
             }
 
-            foreach (var recentExtension in RecentExtensions.OrderByDescending(o => o.LastUsage))
+            foreach (var recentExtension in RecentExtensions.OrderByDescending(stored => stored.LastUsage))
             {
                 if (i == 10)
                 {
@@ -475,7 +475,7 @@ namespace Garsalix.Net.NCollector.ConfigurationRepository
                 }
                 // Ordinal comparison still matches ".JPG" with ".jpg", because RecentExtension
                 // lowercases every value it stores.
-                if (newRecentExtensions.Find(p => p.Extension.Equals(recentExtension.Extension, StringComparison.Ordinal)) != null) continue;
+                if (newRecentExtensions.Find(added => added.Extension.Equals(recentExtension.Extension, StringComparison.Ordinal)) != null) continue;
 
                 newRecentExtensions.Add(recentExtension);
                 i++;
