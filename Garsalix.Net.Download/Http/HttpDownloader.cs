@@ -98,15 +98,15 @@ namespace Garsalix.Net.Download.Http {
             } else {
               // Lower-cased only for searching; the value is cut from the original. Example:
               // "text/html; charset=UTF-8" gives index 11 + 8 = 19 and "UTF-8".
-              string ct = WebResponse.ContentType.ToLower();
-              var index = ct.IndexOf("charset=", StringComparison.Ordinal);
+              string lowerContentType = WebResponse.ContentType.ToLower();
+              var index = lowerContentType.IndexOf("charset=", StringComparison.Ordinal);
               if (index == -1) {
                 Charset = null;
               } else {
                 // time to extract
                 index += 8;
-                var index2 = ct.IndexOf(';', index);
-                var encStr = index2 == -1 ? WebResponse.ContentType.Substring(index) : WebResponse.ContentType.Substring(index, index2 - index);
+                var endIndex = lowerContentType.IndexOf(';', index);
+                var encStr = endIndex == -1 ? WebResponse.ContentType.Substring(index) : WebResponse.ContentType.Substring(index, endIndex - index);
                 // GetEncoding throws for unknown names. The catch below leaves Charset null, so
                 // the getter falls back to UTF-8.
                 Charset = Encoding.GetEncoding(encStr.Trim('"'));
