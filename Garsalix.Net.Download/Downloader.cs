@@ -48,8 +48,8 @@ namespace Garsalix.Net.Download {
 
     public event PropertyChangedEventHandler PropertyChanged;
 
-    private void NotifyPropertyChanged(string info) {
-      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(info));
+    private void NotifyPropertyChanged(string propertyName) {
+      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     /// <summary>
