@@ -377,8 +377,7 @@ namespace Garsalix.Net.NCollector.Core
 					{
 						ext = TMP_FILE_EXTENSION;
 					}
-					var str = Path.ChangeExtension(_localDownloadPath, ext);
-					_localDownloadPath = str;
+					_localDownloadPath = Path.ChangeExtension(_localDownloadPath, ext);
 				}
 
 				// path should now be valid, and we don't want any exceptions here
@@ -394,9 +393,8 @@ namespace Garsalix.Net.NCollector.Core
 
 		private string GenerateNonFlatDownloadPathFromUri(string baseDirectory)
 		{
-			var str = Path.Combine(baseDirectory, ResponseUri.Scheme + "." + ResponseUri.Host + SafeLocalPath(ResponseUri.LocalPath))
+			return Path.Combine(baseDirectory, ResponseUri.Scheme + "." + ResponseUri.Host + SafeLocalPath(ResponseUri.LocalPath))
 				.Replace('/', Path.DirectorySeparatorChar);
-			return str;
 		}
 
 		private string SafeLocalPath(string localPath)
