@@ -302,7 +302,7 @@ namespace Garsalix.Net.NCollector.Core
 			if (string.IsNullOrEmpty(ServerFileName) && ResponseUri.Query.Length > 0)
 			{
 				// uniquize filename.
-				string filenameNoPath = Path.GetFileNameWithoutExtension(localFilename);
+				string filenameNoExtension = Path.GetFileNameWithoutExtension(localFilename);
 				// The counter is static and incremented with Interlocked, so numbers stay unique
 				// across all links and threads in the process.
 				localFilename = Interlocked.Increment(ref _uniqueFileNameCounter) + Path.GetExtension(localFilename);
@@ -312,7 +312,7 @@ namespace Garsalix.Net.NCollector.Core
 					var directoryName = Path.GetDirectoryName(_localDownloadPath);
 					if (directoryName == null)
 						directoryName = baseDirectory;
-					_localDownloadPath = Path.Combine(directoryName, filenameNoPath + "_" + localFilename);
+					_localDownloadPath = Path.Combine(directoryName, filenameNoExtension + "_" + localFilename);
 				}
 				catch (Exception x)
 				{
