@@ -56,11 +56,11 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             // A parsed document with no definition has nothing to rewrite and is never saved.
             if (cssDocument.CssDefinition != null)
             {
-                foreach (var eachAttribute in cssDocument.CssDefinition.Imports)
+                foreach (var eachImport in cssDocument.CssDefinition.Imports)
                 {
                     // Copy taken so the callback assigns to this iteration's import.
-                    var localCssImport = eachAttribute;
-                    if (linkCollection.TranslateLinks(task, eachAttribute.Value, translatedUrl => localCssImport.Value = translatedUrl, false))
+                    var localCssImport = eachImport;
+                    if (linkCollection.TranslateLinks(task, eachImport.Value, translatedUrl => localCssImport.Value = translatedUrl, false))
                     {
                         needsSaving = true;
                     }
