@@ -36,8 +36,8 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             foreach (var link in jsDocument.GetReferences())
             {
                 // Copy taken so the replacement callback captures this iteration's link.
-                var link1 = link;
-                if (linkCollection.TranslateLinks(task, link, translatedLink => jsDocument.ReplaceLink(translatedLink, link1), true))
+                var localLink = link;
+                if (linkCollection.TranslateLinks(task, link, translatedLink => jsDocument.ReplaceLink(translatedLink, localLink), true))
                 {
                     needsSaving = true;
                 }

@@ -36,8 +36,8 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             foreach (var link in rssDocument.GetReferences())
             {
                 // Copy taken so the replacement callback captures this iteration's link.
-                var link1 = link;
-                if (linkCollection.TranslateLinks(task, link, translatedLink => rssDocument.ReplaceLink(translatedLink, link1), false))
+                var localLink = link;
+                if (linkCollection.TranslateLinks(task, link, translatedLink => rssDocument.ReplaceLink(translatedLink, localLink), false))
                 {
                     needsSaving = true;
                 }
