@@ -138,7 +138,7 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
 
             var actions = new List<Action>();
 
-            PopulateTranslateActionsRecursive(links, actions);
+            PopulateTranslateActions(links, actions);
             // The total is fixed before the first action runs, so progress counts one per queued
             // document.
             TotalItems = actions.Count;
@@ -157,7 +157,7 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             }
         }
 
-        private void PopulateTranslateActionsRecursive(IEnumerable<SessionLink> links, List<Action> actions)
+        private void PopulateTranslateActions(IEnumerable<SessionLink> links, List<Action> actions)
         {
             var addedLinks = new List<string>();
             foreach (SessionLink link in links)
