@@ -52,7 +52,7 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
         public double PercentDouble
         {
             // Fraction between 0 and 1, not a percentage: 3 of 8 gives 0.375.
-            get { return _totalItems == 0 ? (double)0 : (double)_currentItem / (double)_totalItems; }
+            get { return _totalItems == 0 ? 0 : (double)_currentItem / _totalItems; }
         }
  
         #endregion
