@@ -372,12 +372,10 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
             if (IsUnTranslatable(link))
                 return false;
 
-            bool isCurrentLinkModifiedByTranslate = _linkCollection.TranslateLinks(task, this.MakeResolvedUri(link, baseUri), (translatedUrl) =>
+            return _linkCollection.TranslateLinks(task, this.MakeResolvedUri(link, baseUri), (translatedUrl) =>
             {
                 node.Attributes[attribute].Value = translatedUrl;
             });
-
-            return isCurrentLinkModifiedByTranslate;
         }
 
         private bool IsUnTranslatable(string attributeValue)
