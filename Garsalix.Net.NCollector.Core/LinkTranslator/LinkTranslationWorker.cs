@@ -159,14 +159,14 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
 
         private void PopulateTranslateActions(IEnumerable<SessionLink> links, List<Action> actions)
         {
-            var addedLinks = new List<string>();
+            var addedPaths = new List<string>();
             foreach (SessionLink link in links)
             {
                 if (LinkIsTranslatable(link))
                 {
                     // Documents sharing a local path, compared case-insensitively as on Windows
                     // file systems, are queued only once so a file is not rewritten twice.
-                    if (!addedLinks.Contains(link.LocalFullPath, StringComparer.OrdinalIgnoreCase))
+                    if (!addedPaths.Contains(link.LocalFullPath, StringComparer.OrdinalIgnoreCase))
                     {
                         ITranslator translator = PluginFactory.Instance.CreateTranslator(link.MimeType);
                         if (translator == null)
@@ -191,7 +191,7 @@ namespace Garsalix.Net.NCollector.Core.LinkTranslator
                             var translatingLink = link;
                             actions.Add(() => Translate(translator, translatingLink));
 
-                            addedLinks.Add(link.LocalFullPath);
+                            addedPaths.Add(link.LocalFullPath);
                         }
                     }
                 }
