@@ -290,10 +290,7 @@ namespace NCollectorStudio.ProjectSchema.v01
             return this;
         }
 
-        /// <summary>
-        /// Sets PageLimit despite the name.
-        /// </summary>
-        public ProjectSchema WidthPageLimit(int pageLimit)
+        public ProjectSchema WithPageLimit(int pageLimit)
         {
             PageLimit = pageLimit;
             return this;

@@ -68,7 +68,7 @@ namespace Core.Tests
             {
                 site.Html($"/p{i}.html", $"<a href='/deep/p{i}.html'>p</a>");
             }
-            ProjectSchema project = T.Project(SchemaProjectType.Mirror, site.Root).WithLevelLimit(5).WidthPageLimit(50);
+            ProjectSchema project = T.Project(SchemaProjectType.Mirror, site.Root).WithLevelLimit(5).WithPageLimit(50);
 
             WebripperSpider spider = T.Crawl(project);
 

@@ -11,7 +11,7 @@ namespace Schema.Tests
     {
         private static ProjectSchema FullProject(string target)
         {
-            var p = ProjectSchema.CreateProjectNamed("Full").As(SchemaProjectType.Downloader).WithLevelLimit(3).WidthPageLimit(50).WithDownloadLimit(7);
+            var p = ProjectSchema.CreateProjectNamed("Full").As(SchemaProjectType.Downloader).WithLevelLimit(3).WithPageLimit(50).WithDownloadLimit(7);
             p.TargetFolder = target;
             p.AddUrl("http://example.org/a", new HttpAuthentication("user", "secret"));
             p.AddUrl("http://example.org/b", new CookieAuthentication("session=1; theme=dark"));
