@@ -2,11 +2,11 @@ using System.ComponentModel;
 
 namespace NCollectorStudio.ProjectSchema.v01
 {
+    /// <summary>
+    /// Description gives the display label; the enum names are stored in the project files.
+    /// </summary>
     public enum SchemaProjectType
     {
-        /// <summary>
-        /// Description gives the display label; the enum names are stored in the project files.
-        /// </summary>
         [Description("Downloader")] Downloader,
         [Description("Mirror")] Mirror,
         [Description("Offline Browse")] OfflineBrowser,
