@@ -466,8 +466,7 @@ namespace NCollectorStudio.ProjectSchema.v01
             {
                 using (var sr = new StreamReader(fullName))
                 {
-                    string ft = await sr.ReadToEndAsync();
-                    retval = ft.FromFormattedJsv<ProjectSchema>();
+                    retval = (await sr.ReadToEndAsync()).FromFormattedJsv<ProjectSchema>();
                 }
 
                 retval._projectFilename = fullName;
@@ -513,8 +512,7 @@ namespace NCollectorStudio.ProjectSchema.v01
         {
             if (minimumSizeInBytes != null || maximumSizeInBytes != null)
             {
-                var restriction = new DownloadSizeRestriction(minimumSizeInBytes, maximumSizeInBytes);
-                DownloaderOptions.SizeRestriction = restriction;
+                DownloaderOptions.SizeRestriction = new DownloadSizeRestriction(minimumSizeInBytes, maximumSizeInBytes);
             }
         }
 
