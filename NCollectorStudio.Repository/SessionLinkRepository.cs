@@ -33,12 +33,12 @@ namespace NCollectorStudio.Repository
 		/// Static, so the searcher refresh is serialised across every instance in the process, not
 		/// just this one.
 		/// </summary>
-		private static readonly object _lockObject = new object();
+		private static readonly object _searcherLock = new object();
 		/// <summary>
 		/// Static lock that keeps auto-commits and explicit commits from running at the same time,
 		/// across all instances.
 		/// </summary>
-		private static readonly object _linkLock = new object();
+		private static readonly object _commitLock = new object();
 
 		private readonly ProjectRepositoryMode _mode;
 		private readonly string _indexDirectory;
@@ -252,7 +252,7 @@ namespace NCollectorStudio.Repository
 		/// </summary>
 		private IndexSearcher GetSearcher()
 		{
-			lock (_lockObject)
+			lock (_searcherLock)
 			{
 				if (_searcher == null)
 				{
@@ -396,7 +396,7 @@ namespace NCollectorStudio.Repository
 			if (_uncommittedChangesCount > 200)
 			{
 				// Prevent concurrent auto commits
-				lock (_linkLock)
+				lock (_commitLock)
 				{
 					if (_uncommittedChangesCount > 200)
 					{
@@ -415,7 +415,7 @@ namespace NCollectorStudio.Repository
 		public void CommitWriter()
 		{
 			// Prevent concurrent auto commits
-			lock (_linkLock)
+			lock (_commitLock)
 			{
 				_uncommittedChangesCount = 0;
 				Log.InfoMessage("Committing current state of the index");
