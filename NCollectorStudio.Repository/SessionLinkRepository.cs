@@ -575,29 +575,29 @@ namespace NCollectorStudio.Repository
 
 		private Query GetSafeQuery(QueryParser queryParser, string query)
 		{
-			Query rvalue;
+			Query parsedQuery;
 			try
 			{
-				rvalue = queryParser.Parse(query);
-				return rvalue;
+				parsedQuery = queryParser.Parse(query);
+				return parsedQuery;
 			}
 			catch (ParseException)
 			{
-				rvalue = null;
+				parsedQuery = null;
 			}
 
-			if (rvalue == null)
+			if (parsedQuery == null)
 			{
 				// On a parse error, every character other than word characters, dots, @ and
 				// hyphens becomes a space, and parsing is tried once more; an exception from this
 				// second parse is not caught. The spaces left by the wildcards are trimmed so an
 				// operator at either end is the first or last word.
-				string removedQuote = Regex.Replace(query, @"[^\w\.@-]", " ");
-				removedQuote = LowerFirstAndLastWordInString(removedQuote.Trim());
-				rvalue = queryParser.Parse(removedQuote);
+				string sanitizedQuery = Regex.Replace(query, @"[^\w\.@-]", " ");
+				sanitizedQuery = LowerFirstAndLastWordInString(sanitizedQuery.Trim());
+				parsedQuery = queryParser.Parse(sanitizedQuery);
 			}
 
-			return rvalue;
+			return parsedQuery;
 		}
 
 		/// <summary>
@@ -606,22 +606,22 @@ namespace NCollectorStudio.Repository
 		/// </summary>
 		private string LowerFirstAndLastWordInString(string searchArg)
 		{
-			var booleanOperator = new List<string>() { "AND", "OR", "NOT" };
-			string[] temp = searchArg.Split(' ');
-			if (temp.Length == 0)
+			var booleanOperators = new List<string>() { "AND", "OR", "NOT" };
+			string[] words = searchArg.Split(' ');
+			if (words.Length == 0)
 			{
 				return searchArg;
 			}
-			if (booleanOperator.Contains(temp[0]))
+			if (booleanOperators.Contains(words[0]))
 			{
-				temp[0] = temp[0].ToLower();
+				words[0] = words[0].ToLower();
 			}
-			int lastIndex = temp.Length - 1;
-			if (booleanOperator.Contains(temp[lastIndex]) && temp.Length > 1)
+			int lastIndex = words.Length - 1;
+			if (booleanOperators.Contains(words[lastIndex]) && words.Length > 1)
 			{
-				temp[lastIndex] = temp[lastIndex].ToLower();
+				words[lastIndex] = words[lastIndex].ToLower();
 			}
-			return string.Join(" ", temp);
+			return string.Join(" ", words);
 		}
 
 		/// <summary>
