@@ -55,13 +55,13 @@ namespace NCollectorStudio.Repository
 			return null;
 		}
 
-		public async Task SaveAsync(ProjectState project)
+		public async Task SaveAsync(ProjectState state)
 		{
 			using (await _saveMutex.LockAsync())
 			{
 				// Serialised before the file is opened; opening with append set to false truncates
 				// the file, so it is briefly empty until the write completes.
-				string data = project.ToJsv();
+				string data = state.ToJsv();
 				using (TextWriter writer = new StreamWriter(Path.Combine(_databaseDirectory, PROJECT_FILE_NAME), false))
 				{
 					await writer.WriteAsync(data);
