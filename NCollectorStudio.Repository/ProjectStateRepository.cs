@@ -38,8 +38,7 @@ namespace NCollectorStudio.Repository
 			if (File.Exists(projectFile))
 			{
 				// Load data snapshot of the stats to enable opening and continuing
-				string data = File.ReadAllText(projectFile);
-				return data.FromJsv<ProjectState>();
+				return File.ReadAllText(projectFile).FromJsv<ProjectState>();
 			}
 			return null;
 		}

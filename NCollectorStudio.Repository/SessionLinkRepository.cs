@@ -168,8 +168,7 @@ namespace NCollectorStudio.Repository
 
 					foreach (var scoreDoc in hits.ScoreDocs)
 					{
-						var document = searcher.Doc(scoreDoc.Doc);
-						var sessionLink = FromDocument(document);
+						var sessionLink = FromDocument(searcher.Doc(scoreDoc.Doc));
 
 						// Reset the status of any that were in flight.
 						if (sessionLink.Status == SessionLinkStatus.InProgress || sessionLink.Status == SessionLinkStatus.Failed)
@@ -520,8 +519,7 @@ namespace NCollectorStudio.Repository
 
 			foreach (ScoreDoc scoreDoc in hits.ScoreDocs)
 			{
-				var document = searcher.Doc(scoreDoc.Doc);
-				result.Add(FromDocument(document));
+				result.Add(FromDocument(searcher.Doc(scoreDoc.Doc)));
 			}
 
 			return result;
@@ -566,8 +564,7 @@ namespace NCollectorStudio.Repository
 
 			foreach (ScoreDoc scoreDoc in hits.ScoreDocs)
 			{
-				var document = searcher.Doc(scoreDoc.Doc);
-				result.Add(FromDocument(document));
+				result.Add(FromDocument(searcher.Doc(scoreDoc.Doc)));
 			}
 
 			return result;
@@ -643,8 +640,7 @@ namespace NCollectorStudio.Repository
 
 			foreach (ScoreDoc scoreDoc in hits.ScoreDocs)
 			{
-				var document = searcher.Doc(scoreDoc.Doc);
-				result.Add(FromDocument(document));
+				result.Add(FromDocument(searcher.Doc(scoreDoc.Doc)));
 			}
 
 			return result;
