@@ -55,20 +55,20 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
         /// <summary>
         /// Checks whether the filter rules are ok for the given link
         /// </summary>
-        /// <param name="webripperLink"></param>
+        /// <param name="sessionLink"></param>
         /// <returns></returns>
-        public RuleResult EvaluateOnUrlResolved(SessionLink webripperLink)
+        public RuleResult EvaluateOnUrlResolved(SessionLink sessionLink)
         {
             // Level 1 is the first level for session links, so start urls also pass every rule
             // here.
-            if (webripperLink.Level == 1)
+            if (sessionLink.Level == 1)
             {
                 return new RuleResult(true, null);
             }
 
             foreach (IFilterRule filterRule in _filterRules)
             {
-                RuleResult result = filterRule.OnUrlResolved(_webripperSpider, _webripperSpider.Statistics, webripperLink);
+                RuleResult result = filterRule.OnUrlResolved(_webripperSpider, _webripperSpider.Statistics, sessionLink);
 
                 if (!result.Result)
                 {
