@@ -50,11 +50,11 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
         /// <returns></returns>
         public RuleResult OnUrlResolved(WebripperSpider webripperSpider, SpiderStatistics statistics, SessionLink sessionLink)
         {
-            string fileName;
+            string folderPath;
             string hostName;
             bool restrictionMatch = false;
 
-            var nonNullRestrictions = _domainRestrictions;
+            var restrictions = _domainRestrictions;
 
             try
             {
@@ -66,11 +66,11 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
 
                 if (uri.Segments.Length > 0 && uri.Segments[uri.Segments.Length - 1].IndexOf('.') > 0)
                 {
-                    fileName = string.Join("", uri.Segments.Take(uri.Segments.Length - 1));
+                    folderPath = string.Join("", uri.Segments.Take(uri.Segments.Length - 1));
                 }
                 else
                 {
-                    fileName = string.Join("", uri.Segments);
+                    folderPath = string.Join("", uri.Segments);
                 }
             }
             catch (Exception exception)
@@ -93,15 +93,15 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
             {
                 // Embedded links are checked only against restrictions enabled for embedded urls.
                 // If there are none, the link is accepted.
-                nonNullRestrictions = nonNullRestrictions.Where(restriction => restriction.EnabledForEmbedded).ToList();
+                restrictions = restrictions.Where(restriction => restriction.EnabledForEmbedded).ToList();
 
-                if (!nonNullRestrictions.Any())
+                if (!restrictions.Any())
                 {
                     return new RuleResult(true, null);
                 }
             }
 
-            foreach (var domainRestriction in nonNullRestrictions)
+            foreach (var domainRestriction in restrictions)
             {
                 if (!string.IsNullOrEmpty(domainRestriction.UriExpression))
                 {
@@ -113,23 +113,23 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
                         {
                             var suffixToMatch = domainRestriction.UriExpression.TrimStart(new[] { '*', '.' });
                             var hostNameSegments = hostName.Split('.');
-                            var topLevelDomain = hostName;
+                            var parentDomain = hostName;
 
                             if (hostNameSegments.Length > 2)
                             {
-                                topLevelDomain = string.Join(".", hostNameSegments, 1, hostNameSegments.Length - 1);
+                                parentDomain = string.Join(".", hostNameSegments, 1, hostNameSegments.Length - 1);
                             }
 
-                            if (topLevelDomain.Equals(suffixToMatch, StringComparison.OrdinalIgnoreCase) ||
-                                topLevelDomain.EndsWith("." + suffixToMatch))
+                            if (parentDomain.Equals(suffixToMatch, StringComparison.OrdinalIgnoreCase) ||
+                                parentDomain.EndsWith("." + suffixToMatch))
                             {
                                 matching = true;
                             }
                             else
                             {
-                                if (fileName.Length > 1)
+                                if (folderPath.Length > 1)
                                 {
-                                    if ((topLevelDomain + fileName).Contains(suffixToMatch))
+                                    if ((parentDomain + folderPath).Contains(suffixToMatch))
                                     {
                                         matching = true;
                                     }
@@ -141,7 +141,7 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
                             // Without a wildcard, the host plus path must start with the
                             // expression, ignoring case. The scheme is not part of the compared
                             // text.
-                            if ((hostName + fileName).StartsWith(domainRestriction.UriExpression, StringComparison.OrdinalIgnoreCase))
+                            if ((hostName + folderPath).StartsWith(domainRestriction.UriExpression, StringComparison.OrdinalIgnoreCase))
                             {
                                 matching = true;
                             }
@@ -167,7 +167,7 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
             if (!restrictionMatch)
             {
                 // check, whether all were only exclude rules, so all urls will be accepted by default
-                if (nonNullRestrictions.All(restriction => restriction.IncludeExclude == IncludeExclude.Exclude))
+                if (restrictions.All(restriction => restriction.IncludeExclude == IncludeExclude.Exclude))
                 {
                     includeByDefault = true;
                 }
