@@ -221,25 +221,25 @@ namespace Garsalix.Net.NCollector.Core.Search
 
             foreach (ProjectParameter parameter in searchQueries)
             {
-                foreach (string query in QueryUrls)
+                foreach (string queryUrl in QueryUrls)
                 {
                     // The placeholder replaced here is [SEARCHQUERY]. Spaces become '+', so "red
                     // car" is injected as "red+car".
-                    var queryString = query.Replace("[SEARCHQUERY]", parameter.Value.Replace(' ', '+'));
+                    var url = queryUrl.Replace("[SEARCHQUERY]", parameter.Value.Replace(' ', '+'));
 
-                    if (queryString.Contains("[SAFEMODEFLAG]"))
+                    if (url.Contains("[SAFEMODEFLAG]"))
                     {
                         // SafeOn and SafeOff default to "on" and "off" when the provider file does
                         // not set them.
-                        queryString = queryString.Replace("[SAFEMODEFLAG]", configuration.SafeMode ? SafeOn : SafeOff);
+                        url = url.Replace("[SAFEMODEFLAG]", configuration.SafeMode ? SafeOn : SafeOff);
                     }
 
-                    UrlDefinition urDefinition = configuration.AddUrl(queryString);
+                    UrlDefinition urlDefinition = configuration.AddUrl(url);
                     // Each query gets its own target directory, named after the raw query value
                     // with spaces kept, but only when there is more than one query.
                     if (searchQueries.Count > 1)
                     {
-                        urDefinition.RelativeTargetDirectory = parameter.Value;
+                        urlDefinition.RelativeTargetDirectory = parameter.Value;
                     }
                 }
             }
