@@ -221,14 +221,14 @@ namespace Garsalix.Net.NCollector.Core.Search
                             {
                                 if (validationRuleElement.HasAttribute("level"))
                                 {
-                                    int parserLevel;
+                                    int parsedLevel;
                                     // Parsed with the invariant culture so a level reads the same
                                     // on every machine. An unparsable level throws, and the catch
                                     // below then skips the whole file.
                                     if (int.TryParse(validationRuleElement.GetAttribute("level"), NumberStyles.Number,
-                                                     CultureInfo.InvariantCulture, out parserLevel))
+                                                     CultureInfo.InvariantCulture, out parsedLevel))
                                     {
-                                        startingLevel = parserLevel;
+                                        startingLevel = parsedLevel;
                                     }
                                     else
                                     {
@@ -238,10 +238,9 @@ namespace Garsalix.Net.NCollector.Core.Search
                                     }
                                 }
 
-                                var value = validationRuleElement.GetAttribute("value");
                                 searchProvider.LevelLinkExpressions.Add(new SearchProviderLevelExpression()
                                 {
-                                    KeywordExpression = value,
+                                    KeywordExpression = validationRuleElement.GetAttribute("value"),
                                     Level = startingLevel
                                 });
                                 startingLevel++;
@@ -286,18 +285,18 @@ namespace Garsalix.Net.NCollector.Core.Search
         /// <summary>
         /// Gets the string values.
         /// </summary>
-        /// <param name="motherElement">The mother element.</param>
+        /// <param name="parentElement">The parent element.</param>
         /// <returns></returns>
-        private IEnumerable<string> GetStringValues(XmlNode motherElement)
+        private IEnumerable<string> GetStringValues(XmlNode parentElement)
         {
             // A missing parent gives an empty sequence. The caller wraps the result in a new list,
             // so it is read inside the loader's try block.
-            if (motherElement == null)
+            if (parentElement == null)
             {
                 yield break;
             }
 
-            foreach (var node in motherElement.ChildNodes)
+            foreach (var node in parentElement.ChildNodes)
             {
                 var valueElement = node as XmlElement;
                 if (valueElement != null)
