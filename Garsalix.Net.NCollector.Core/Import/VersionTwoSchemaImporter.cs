@@ -22,16 +22,16 @@ namespace Garsalix.Net.NCollector.Core.Import
             ProjectSchema.v01.ProjectSchema result = null; // default failure indication
             try
             {
-                VersionTwoSchemaImporter vts = new VersionTwoSchemaImporter();
-                string newFileName = wrpFullPath + "_20backup";
+                VersionTwoSchemaImporter importer = new VersionTwoSchemaImporter();
+                string backupFileName = wrpFullPath + "_20backup";
                 string xml = System.IO.File.ReadAllText(wrpFullPath);
-                result = vts.Parse(xml);
+                result = importer.Parse(xml);
                 // The original file is moved aside before saving, and only when no backup exists
                 // yet, so an earlier backup is never overwritten.
-                if (result != null && backupAndSave && !System.IO.File.Exists(newFileName))
+                if (result != null && backupAndSave && !System.IO.File.Exists(backupFileName))
                 {
 
-                    System.IO.File.Move(wrpFullPath, newFileName);
+                    System.IO.File.Move(wrpFullPath, backupFileName);
                     try
                     {
                         result.Save(wrpFullPath);
@@ -39,7 +39,7 @@ namespace Garsalix.Net.NCollector.Core.Import
                     catch
                     {
                         // The original goes back in place of a project that could not be saved.
-                        System.IO.File.Move(newFileName, wrpFullPath, true);
+                        System.IO.File.Move(backupFileName, wrpFullPath, true);
                         throw;
                     }
                 }
@@ -105,18 +105,18 @@ namespace Garsalix.Net.NCollector.Core.Import
                 // An address that cannot be parsed is still added, but gets no domain restriction.
                 try
                 {
-                    Uri firstUri = new Uri(link);
-                    string host = firstUri.Host;
-                    string localFilePath;
+                    Uri uri = new Uri(link);
+                    string host = uri.Host;
+                    string folderPath;
                     // A last segment with a dot is treated as a file name and dropped. For
                     // example, "/a/b/page.html" gives folder "/a/b/".
-                    if (firstUri.Segments.Length > 0 && firstUri.Segments[firstUri.Segments.Length - 1].IndexOf('.') > 0)
+                    if (uri.Segments.Length > 0 && uri.Segments[uri.Segments.Length - 1].IndexOf('.') > 0)
                     {
-                        localFilePath = string.Join("", firstUri.Segments.Take(firstUri.Segments.Length - 1));
+                        folderPath = string.Join("", uri.Segments.Take(uri.Segments.Length - 1));
                     }
                     else
                     {
-                        localFilePath = string.Join("", firstUri.Segments);
+                        folderPath = string.Join("", uri.Segments);
                     }
 
                     switch (wripperProjectLegacy.ProjectRestriction)
@@ -144,7 +144,7 @@ namespace Garsalix.Net.NCollector.Core.Import
                             break;
 
                         case ProjectRestrictions.FolderOnly:
-                            schema.AddDomainRestriction(new DomainRestriction(host + localFilePath));
+                            schema.AddDomainRestriction(new DomainRestriction(host + folderPath));
                             break;
                     }
                 }
@@ -164,25 +164,24 @@ namespace Garsalix.Net.NCollector.Core.Import
 
             // level starts at zero in xpath documents could start at one and above e.g //div/a[@href='#'] should be written as //div[level=1]/a etc..
 
-            foreach (var pf in wripperProjectLegacy.ParseFilters)
+            foreach (var parseFilter in wripperProjectLegacy.ParseFilters)
             {
                 // Legacy levels start at zero and the schema starts at one. For example, level 0
                 // becomes "1".
-                var newFilter = new HtmlFilter(pf.XPath, (pf.Level + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), HtmlFilterTarget.All);
-                schema.AddHtmlFilter(newFilter);
+                schema.AddHtmlFilter(new HtmlFilter(parseFilter.XPath, (parseFilter.Level + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), HtmlFilterTarget.All));
             }
 
-            foreach (var kwf in wripperProjectLegacy.KeywordFilters)
+            foreach (var keywordFilter in wripperProjectLegacy.KeywordFilters)
             {
                 var newKeywordFilter = new ProjectSchema.v01.KeywordFilter();
 
-                newKeywordFilter.Keyword = kwf.Keyword;
-                if (kwf.Level.HasValue)
-                    newKeywordFilter.LevelRange = ProjectSchema.v01.LevelRange.Parse((kwf.Level.Value + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                newKeywordFilter.Keyword = keywordFilter.Keyword;
+                if (keywordFilter.Level.HasValue)
+                    newKeywordFilter.LevelRange = ProjectSchema.v01.LevelRange.Parse((keywordFilter.Level.Value + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // Any type other than Include is treated as Exclude.
-                newKeywordFilter.IncludeExclude = kwf.Type == FilterType.Include ? ProjectSchema.v01.IncludeExclude.Include : ProjectSchema.v01.IncludeExclude.Exclude;
+                newKeywordFilter.IncludeExclude = keywordFilter.Type == FilterType.Include ? ProjectSchema.v01.IncludeExclude.Include : ProjectSchema.v01.IncludeExclude.Exclude;
 
-                switch (kwf.UrlFragmentType)
+                switch (keywordFilter.UrlFragmentType)
                 {
                     case UrlFragment.Complete:
                         newKeywordFilter.UrlFragment = ProjectSchema.v01.UrlFragment.Complete;
@@ -195,7 +194,7 @@ namespace Garsalix.Net.NCollector.Core.Import
                         break;
                 }
 
-                switch (kwf.UrlFilterType)
+                switch (keywordFilter.UrlFilterType)
                 {
                     case UrlType.Downloaded:
                         newKeywordFilter.FilterMode = UrlMode.Downloaded;
@@ -216,9 +215,9 @@ namespace Garsalix.Net.NCollector.Core.Import
             if (wripperProjectLegacy is SearchProject)
             {
                 schema.ProjectType = SchemaProjectType.Search;
-                var sp = (wripperProjectLegacy as SearchProject);
-                schema.ProviderName = sp.ProviderName;
-                schema.AddParameter("[SEARCHQUERY]", sp.SearchPhrase);
+                var searchProject = (wripperProjectLegacy as SearchProject);
+                schema.ProviderName = searchProject.ProviderName;
+                schema.AddParameter("[SEARCHQUERY]", searchProject.SearchPhrase);
             }
             else if (wripperProjectLegacy is OfflineBrowseProject)
             {
@@ -238,9 +237,9 @@ namespace Garsalix.Net.NCollector.Core.Import
                 var frProject = wripperProjectLegacy as FileRipProject;
                 if (frProject != null) // way of testing if this is filerip project.
                 {
-                    foreach (string key in frProject.FileRipExtensions)
+                    foreach (string extensionName in frProject.FileRipExtensions)
                     {
-                        schema.DownloaderOptions.AddExtension(key);
+                        schema.DownloaderOptions.AddExtension(extensionName);
                     }
 
                     schema.DownloaderOptions.FlatFolderStructure = frProject.FlatFolderStructure;
