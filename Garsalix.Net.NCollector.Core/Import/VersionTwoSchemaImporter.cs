@@ -266,7 +266,7 @@ namespace Garsalix.Net.NCollector.Core.Import
                             // set it for all
                             foreach (var extension in schema.DownloaderOptions.Extensions)
                             {
-                                extension.Level = ProjectSchema.v01.LevelRange.Parse((schema.LevelLimit.Value) + "" + "-");
+                                extension.Level = ProjectSchema.v01.LevelRange.Parse(schema.LevelLimit.Value + "-");
                             }
                         }
                     }
