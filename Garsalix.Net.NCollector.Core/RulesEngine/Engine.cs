@@ -10,11 +10,11 @@ namespace Garsalix.Net.NCollector.Core.RulesEngine
     /// </summary>
     public class Engine
     {
+        private readonly WebripperSpider _webripperSpider;
         /// <summary>
         /// Rules run in the order they were added. The first rejection is returned and the rules
         /// after it are not run.
         /// </summary>
-        private readonly WebripperSpider _webripperSpider;
         private readonly List<IFilterRule> _filterRules = new List<IFilterRule>();
 
         /// <summary>
