@@ -142,22 +142,22 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 {
                     try
                     {
-                        NetworkCredential nc;
+                        NetworkCredential credential;
 
                         if (urlDefinition.HttpAuthentication.UserName.Contains("\\"))
                         {
                             string domain = urlDefinition.HttpAuthentication.UserName.Substring(0, urlDefinition.HttpAuthentication.UserName.IndexOf("\\", StringComparison.Ordinal));
-                            nc = new NetworkCredential(urlDefinition.HttpAuthentication.UserName.Substring(urlDefinition.HttpAuthentication.UserName.IndexOf("\\", StringComparison.Ordinal) + 1),
+                            credential = new NetworkCredential(urlDefinition.HttpAuthentication.UserName.Substring(urlDefinition.HttpAuthentication.UserName.IndexOf("\\", StringComparison.Ordinal) + 1),
                                                        urlDefinition.HttpAuthentication.Password, domain);
                         }
                         else
                         {
-                            nc = new NetworkCredential(urlDefinition.HttpAuthentication.UserName, urlDefinition.HttpAuthentication.Password);
+                            credential = new NetworkCredential(urlDefinition.HttpAuthentication.UserName, urlDefinition.HttpAuthentication.Password);
                         }
                         // Credentials are registered for the exact start URL with the "Basic"
                         // scheme. One bad entry is logged and skipped, so the other sites still
                         // get theirs.
-                        this._credentialCache.Add(new Uri(urlDefinition.Url), "Basic", nc);
+                        this._credentialCache.Add(new Uri(urlDefinition.Url), "Basic", credential);
                     }
                     catch (Exception e)
                     {
@@ -374,12 +374,12 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 await ProjectStateRepository.SaveAsync(projectState);
                 
                 // Create the ActionBlock object which is a central part in the Spider implementation because it controls how many concurrent downloads are allowed.
-                _actionBlock = new ActionBlock<WebripperLink>(async sessionLink =>
+                _actionBlock = new ActionBlock<WebripperLink>(async link =>
                 {
                     // CurrentItem counts links handed to a downloader. At the end it is compared
                     // with TotalItems.
                     this._linkQueue.IncrementCurrentItem();
-                    await SpawnNewDownloader(sessionLink);
+                    await SpawnNewDownloader(link);
                 }, new ExecutionDataflowBlockOptions
                 {
                     MaxDegreeOfParallelism = this._concurrentThreads,
@@ -1355,10 +1355,9 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     // downloads cannot claim the same name.
                     if (this.SessionLinkRepository.ContainsLinkWithRelativePath(link.SessionLink.LocalRelativePath))
                     {
-                        string newPath = Path.GetDirectoryName(link.LocalDownloadPath);
+                        string directory = Path.GetDirectoryName(link.LocalDownloadPath);
                         string extension = Path.GetExtension(link.LocalDownloadPath);
-                        string fileName = Path.Combine(newPath, Guid.NewGuid() + extension);
-                        link.LocalDownloadPath = fileName;
+                        link.LocalDownloadPath = Path.Combine(directory, Guid.NewGuid() + extension);
 
                         link.SessionLink.LocalRelativePath = FileUtils.GetRelativePath(link.LocalDownloadPath, this.CurrentConfiguration.TargetFolder);
                     }
@@ -1504,13 +1503,13 @@ namespace Garsalix.Net.NCollector.Core.Spider
                 {
                     // A favicon named in the page is queued as a level 2 link and gets a normal
                     // local path.
-                    SessionLink favIconUrl = new SessionLink(uri.AbsoluteUri, 2);
-                    favIconUrl.Status = SessionLinkStatus.InProgress;
-                    this._sessionLinkRepository.SetHandled(favIconUrl.RequestUri);
+                    SessionLink favIconLink = new SessionLink(uri.AbsoluteUri, 2);
+                    favIconLink.Status = SessionLinkStatus.InProgress;
+                    this._sessionLinkRepository.SetHandled(favIconLink.RequestUri);
 
-                    this._linkQueue.AddLink(favIconUrl);
+                    this._linkQueue.AddLink(favIconLink);
 
-                    WebripperLink link = new WebripperLink(favIconUrl);
+                    WebripperLink link = new WebripperLink(favIconLink);
                     this.ResolveLinkDownloadPath(link);
                     favIconLocalPath = link.LocalDownloadPath;
                 }
