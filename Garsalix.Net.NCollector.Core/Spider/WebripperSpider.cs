@@ -1082,7 +1082,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
                     // The favicon is looked up only from first-level pages.
                     if (link.IsFirstLevel)
                     {
-                        link.FavIconUrl = ((IHtmlContentParser)parser).GetFavIconUrl();
+                        link.FavIconUrl = htmlParser.GetFavIconUrl();
                         // The favicon lookup reads the icon from FirstLink, a separate object from
                         // the start link loaded here.
                         if (link.SessionLink.RequestUri == this._linkQueue.FirstLink?.RequestUri)
