@@ -47,10 +47,10 @@ namespace Garsalix.Net.NCollector.Core.Spider
 		{
 			var extension = Path.GetExtension(link.LocalDownloadPath);
 			var mimetype = link.MimeType;
-			var ruleEngine = new IsSelectedExtensionOrMimeTypeRule(CurrentConfiguration.DownloaderOptions.Extensions);
+			var extensionRule = new IsSelectedExtensionOrMimeTypeRule(CurrentConfiguration.DownloaderOptions.Extensions);
 			// A link of an unselected type whose content has a parser is buffered in memory so its
 			// links can be read, even if the file itself is not wanted.
-			if (!ruleEngine.IsSelectedMimeTypeForRipJob(mimetype, link.Level) && !ruleEngine.IsSelectedExtensionForRipJob(extension, link.Level))
+			if (!extensionRule.IsSelectedMimeTypeForRipJob(mimetype, link.Level) && !extensionRule.IsSelectedExtensionForRipJob(extension, link.Level))
 			{
 				if (PluginFactory.Instance.PeekParserAvailable(mimetype))
 					return true;
@@ -86,7 +86,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
 			}
 		}
 
-		public bool DoesLinkMatchAtLeastOneExtension(string currentLink, int level)
+		public bool DoesLinkMatchAtLeastOneExtension(string url, int level)
 		{
 			bool match = false;
 			foreach (Extension extension in CurrentConfiguration.DownloaderOptions.Extensions)
@@ -94,7 +94,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
 				// The extension name is matched as a case-insensitive substring anywhere in the
 				// URL, not only at the end.
 				if (extension.Level.IsWithin(level) &&
-					currentLink.IndexOf(extension.Name, StringComparison.OrdinalIgnoreCase) != -1)
+					url.IndexOf(extension.Name, StringComparison.OrdinalIgnoreCase) != -1)
 				{
 					match = true;
 					break;
