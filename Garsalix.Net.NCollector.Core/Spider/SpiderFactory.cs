@@ -23,7 +23,7 @@ namespace Garsalix.Net.NCollector.Core.Spider
 				}
 				if (project.IsSearch())
 				{
-					var provider = Search.SearchProviderManager.Instance.Providers.FirstOrDefault(provder => provder.ProviderName == project.ProviderName);
+					var provider = Search.SearchProviderManager.Instance.Providers.FirstOrDefault(candidate => candidate.ProviderName == project.ProviderName);
 					if (provider != null)
 					{
 						// A search project is configured by the provider with the same name before
