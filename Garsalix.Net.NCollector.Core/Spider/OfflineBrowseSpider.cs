@@ -63,11 +63,9 @@ namespace Garsalix.Net.NCollector.Core.Spider
 
 			if (!string.IsNullOrEmpty(newExt) && !newExt.Equals(ext, StringComparison.InvariantCultureIgnoreCase))
 			{
-				var DestinationFileName = downloader.DestinationFileName;
-
 				try
 				{
-					var newFileName = Path.ChangeExtension(DestinationFileName, newExt);
+					var newFileName = Path.ChangeExtension(downloader.DestinationFileName, newExt);
 					downloader.DestinationFileName = newFileName;
 					// Keeps the link's path and its session record in step with the renamed
 					// download file.
