@@ -28,7 +28,7 @@ namespace Garsalix.Net.NCollector.Core.Search
 
         /// <summary>
         /// Gets or sets the query urls to be used for the given search engine.
-        /// Thereby one must use the magic token {0} to inject the query string for
+        /// Thereby one must use the magic token [SEARCHQUERY] to inject the query string for
         /// the search expression.
         /// </summary>
         public List<string> QueryUrls
